@@ -14,7 +14,7 @@ using SQLDMO;
 
 namespace SARestWebService
 {
-    public partial class SARestWebServiceWebImplementor : IDisposable
+    public partial class SARestWebServiceWebImplementor
     {
         #region Diagram Actions
 
@@ -24,7 +24,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Diagrams")]
-        private Message GetDiagramMinorListForGivenEncy(String sServerName, String sEncyName, String sWorkspace)
+        public Message GetDiagramMinorListForGivenEncy(String sServerName, String sEncyName, String sWorkspace)
         {
             //Each resource have unique URIs. This allows you to perform operations on that resource through either PUT (update), POST (Create), DELETE (Delete), or GET (Read).
             //This operation returns the list of all type resources for the diagram class (includes query string to query metadata).
@@ -209,7 +209,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Definitions/{sTypeName}")]
-        private Message GetDefinitionInstanceListForGivenMinorType(string sServerName, string sEncyName, string sWorkSpace, string sTypeName)
+        public Message GetDefinitionInstanceListForGivenMinorType(string sServerName, string sEncyName, string sWorkSpace, string sTypeName)
         {
             //This operation returns the list of all values (of its atrributes) for the given definition type resource (includes query string to query metadata).
 
@@ -364,7 +364,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Diagrams/{sTypeName}")]
-        private Message GetDiagramInstanceListForGivenMinorType(string sServerName, string sEncyName, string sWorkSpace, string sTypeName)
+        public Message GetDiagramInstanceListForGivenMinorType(string sServerName, string sEncyName, string sWorkSpace, string sTypeName)
         {
             //Each resource have unique URIs. This allows you to perform operations on that resource through either PUT (update), POST (Create), DELETE (Delete), or GET (Read).
             //This operation returns the list of all values (of its atrributes) for the given type resource (includes query string to query metadata).
@@ -605,7 +605,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Definitions/{sTypeName}/{sDDID}")]
-        private Message GetDefinitionInfoForGivenDDID(String sServerName, String sEncyName, String sWorkspace, String sTypeName, String sDDID)
+        public Message GetDefinitionInfoForGivenDDID(String sServerName, String sEncyName, String sWorkspace, String sTypeName, String sDDID)
         {
             //Each resource have unique URIs. This allows you to perform operations on that resource through either PUT (update), POST (Create), DELETE (Delete), or GET (Read).
             //This operation returns the list of all values (of its atrributes) for the given type resource (includes query string to query metadata).
@@ -692,7 +692,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Diagrams/{sTypeName}/{sDDID}")]
-        private Message GetDiagramInfoForGivenDDID(String sServerName, String sEncyName, String sWorkspace, String sTypeName, String sDDID)
+        public Message GetDiagramInfoForGivenDDID(String sServerName, String sEncyName, String sWorkspace, String sTypeName, String sDDID)
         {
             //Each resource have unique URIs. This allows you to perform operations on that resource through either PUT (update), POST (Create), DELETE (Delete), or GET (Read).
              //This operation returns the list of all values (of its atrributes) for the given type resource (includes query string to query metadata).

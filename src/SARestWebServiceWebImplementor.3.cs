@@ -9,8 +9,6 @@ using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Data.OleDb;
 using System.Data.Sql;
-using Library.Net;
-using Library.Net.SqlServer;
 using System.IO;
 using System.Net;
 using System.Xml.Serialization;
@@ -22,14 +20,14 @@ using System.Collections;
 
 namespace SARestWebService
 {
-    public partial class SARestWebServiceWebImplementor: System.IDisposable
+    public partial class SARestWebServiceWebImplementor
     {
         #region Methods
 
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Diagrams/{sTypeName}/{sDDID}/Image/SVG")]
-        private Message GetDiagramSVGForGivenDDID(string sServerName, string sEncyName, string sWorkspace, string sTypeName, string sDDID)
+        public Message GetDiagramSVGForGivenDDID(string sServerName, string sEncyName, string sWorkspace, string sTypeName, string sDDID)
         {
             WebOperationContext context = WebOperationContext.Current;
             string strClientLogin = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
@@ -99,7 +97,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Diagrams/{sTypeName}/{sDDID}/Image/{Imagetype}")]
-        private System.IO.Stream GetDiagramImageForGivenDDID(string sServerName, string sEncyName, string sWorkspace, string sTypeName,string sDDID,string imagetype)
+        public System.IO.Stream GetDiagramImageForGivenDDID(string sServerName, string sEncyName, string sWorkspace, string sTypeName,string sDDID,string imagetype)
         {
             WebOperationContext context = WebOperationContext.Current;
             string strOutput = string.Empty;
@@ -207,7 +205,7 @@ namespace SARestWebService
         [OperationBehavior(Impersonation = ImpersonationOption.Required)]
         [OperationContract]
         [WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Diagrams/{sTypeName}/{sDiagramDDID}/{sSymbolDDID}")]
-        private Message GetSymbolInfoForGivenDDID(string sServerName, string sEncyName, string sWorkspace, string sTypeName, string sDiagramDDID, string sSymbolDDID)
+        public Message GetSymbolInfoForGivenDDID(string sServerName, string sEncyName, string sWorkspace, string sTypeName, string sDiagramDDID, string sSymbolDDID)
         {
             WebOperationContext context = WebOperationContext.Current;
             string strClientLogin = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
@@ -337,7 +335,7 @@ namespace SARestWebService
         }
         [WebGet(UriTemplate = "*")]
         [OperationContract]
-        private Message AllURIs(Message msg)
+        public Message AllURIs(Message msg)
         {
             Message aMessage = Message.CreateMessage(MessageVersion.None, "*", "Call default");
             System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;

@@ -19,8 +19,7 @@ using System.Security.Principal;
 
 namespace SARestWebService
 {
-	[ServiceContract]
-	public partial class SARestWebServiceWebImplementor : IDisposable
+	public partial class SARestWebServiceWebImplementor
 	{
 		#region Private members
 

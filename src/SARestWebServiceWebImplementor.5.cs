@@ -7,13 +7,11 @@ namespace SARestWebService
     using System.Xml.Schema;
     using System.Collections;
     using System.IO;
-    using SaDataDictionaryAccess;
-    using SaDataManager;
 
     /// <summary>
     /// The host for Sa REST Web service
     /// </summary>
-    public partial class SARestWebServiceWebImplementor : IDisposable
+    public partial class SARestWebServiceWebImplementor
     {
         #region Private implementation
         /// <summary>

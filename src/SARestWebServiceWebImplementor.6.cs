@@ -17,13 +17,12 @@ using System.Xml.Xsl;
 using System.IO;
 using System.Diagnostics;
 using System.Configuration;
-using SARestWebService.Properties;
 
 
 
 namespace SARestWebService
 {
-	public partial class SARestWebServiceWebImplementor : System.IDisposable
+	public partial class SARestWebServiceWebImplementor
 	{
 		// Process fields requested and return requested fields
 		private bool ProcessFields(String URI, int nClass, string sClientLoginName, string sFieldsRequested, ref XmlDocument xMainDoc, string sServerName, string sEncyName, string sWorkspace, string sTypeName, string sXSLBasePath, ref XmlNode aResultantNode)

@@ -6,14 +6,10 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ComponentModel;
 using System.Configuration.Install;
-using SAConstants;
-using SAClient;
-using SAClientServices;
-using Extensions;
 
 namespace SARestWebService
 {
-    public partial class SARestWebServiceWebImplementor: IDisposable
+    public partial class SARestWebServiceWebImplementor
     {
         /// <summary>
         /// Connection-string keywords. "SSPI" selects Windows integrated authentication in

@@ -7,14 +7,13 @@ using System.ServiceModel.Web;
 using System.IO;
 using System.Diagnostics;
 using System.Xml;
-using SALibDotNET;
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
 namespace SARestWebService
 {
-    public partial class SARestWebServiceWebImplementor : IDisposable
+    public partial class SARestWebServiceWebImplementor
     {
         #region Helper Functions
 

@@ -13,7 +13,6 @@ using SQLDMO;
 using System.Net;
 using System.Collections.Generic;
 
-using SAClass;
 using System.Configuration.Install;
 using System.Data.Odbc;
 using SARestWebService;
@@ -22,7 +21,6 @@ namespace SARestWebService
 {
 	[ServiceContract()]
 	public partial class SARestWebServiceWebImplementor
-		: IDisposable
 	{
 		private void LogMessage(string sMessage)
 		{
@@ -35,7 +33,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message Root(Message msg)
+		public Message Root(Message msg)
 		{
 			WebOperationContext wc = WebOperationContext.Current;
 			Message replyMessage =
@@ -65,7 +63,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/SQL")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message GetSQLServers()
+		public Message GetSQLServers()
 		{
 
 			WebOperationContext wc = WebOperationContext.Current;
@@ -206,7 +204,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/SQL/{sServerName}")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message GetEncyclopediasForGivenSQLServerInstance(string sServerName)
+		public Message GetEncyclopediasForGivenSQLServerInstance(string sServerName)
 		{
 
 			WebOperationContext wc = WebOperationContext.Current;
@@ -304,7 +302,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/all")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message GetXSDForEncyclopediaMetadata(string sServerName, string sEncyname)
+		public Message GetXSDForEncyclopediaMetadata(string sServerName, string sEncyname)
 		{
 			WebOperationContext wc = WebOperationContext.Current;
 			Message replyMessage=null;
@@ -341,7 +339,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message GetWorkspaceForGivenEncy(string sServerName, string sEncyName)
+		public Message GetWorkspaceForGivenEncy(string sServerName, string sEncyName)
 		{
 			string sAuthUser = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
 			Message replyMessage = null;
@@ -483,7 +481,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message GetMajorTypeForGivenWorkspace(string sServerName, string sEncyName,string sWorkspace)
+		public Message GetMajorTypeForGivenWorkspace(string sServerName, string sEncyName,string sWorkspace)
 		{
 			WebOperationContext wc = WebOperationContext.Current;
 			string sAuthUser = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
@@ -597,7 +595,7 @@ namespace SARestWebService
 		[OperationContract()]
 		[WebGet(UriTemplate = "/SQL/{sServerName}/{sEncyName}/{sWorkspace}/Definitions")]
 		[OperationBehavior(Impersonation = ImpersonationOption.Required)]
-		Message GetDefinitionMinorListForGivenEncy(string sServerName, string sEncyName, string sWorkspace)
+		public Message GetDefinitionMinorListForGivenEncy(string sServerName, string sEncyName, string sWorkspace)
 		{
 			string sAuthUser = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
 			Message replyMessage = null;

@@ -84,6 +84,7 @@ namespace SARestWebService
 				// The full address is passed here because the host was created with no base
 				// addresses.
 				wsHost.AddServiceEndpoint(typeof(SARestWebServiceWebImplementor), (System.ServiceModel.Channels.Binding)wsBinding, strSAUri);
+				wsHost.Description.Endpoints[0].Behaviors.Add(new BasicSignInBehavior());
 				wsHost.Open();
 
 				// This allows to execute this process as console app during development
