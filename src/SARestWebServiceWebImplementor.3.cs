@@ -250,7 +250,7 @@ namespace SARestWebService
                         if (oNode != null && oNode.ParentNode != null)
                         {
                             XmlNode oParentNode = oNode.ParentNode;
-                            CreateSymbolhrefNode(sXSLBasePath, sDiagramDDID, ref oParentNode);
+                            CreateSymbolhrefNode(sBaseUri, sDiagramDDID, ref oParentNode);
                             GetDefinitionXMLForGivenSymbolNode(sServerName, sEncyName, sWorkspace, sTypeName, strClientLogin, sXSLBasePath, oNode);
                             GetAllSymbolRelation(sXSLBasePath, strClientLogin, sServerName, sEncyName, sWorkspace, oFinalXSLT, sTypeName, CleanupName(strSymbolType));
                         }

@@ -72,7 +72,11 @@ namespace SARestWebService
 				httpReply = new HttpResponseMessageProperty();
 				reply.Properties[HttpResponseMessageProperty.Name] = httpReply;
 			}
-			httpReply.StatusCode = wc.OutgoingResponse.StatusCode;
+			// For Stream results Mono has already moved the status into the reply and cleared it here.
+			if (wc.OutgoingResponse.StatusCode != 0)
+			{
+				httpReply.StatusCode = wc.OutgoingResponse.StatusCode;
+			}
 			if (wc.OutgoingResponse.StatusDescription != null)
 			{
 				httpReply.StatusDescription = wc.OutgoingResponse.StatusDescription;
