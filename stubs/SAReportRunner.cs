@@ -47,7 +47,7 @@ namespace SALIBNET
 
 		class Item
 		{
-			public long Identity, WorkspaceId, Class, Type;
+			public long Identity, WorkspaceId, Class;
 			public string TypeName, Name;
 			public List<KeyValuePair<string, string>> Properties = new List<KeyValuePair<string, string>>();
 		}
@@ -244,11 +244,11 @@ namespace SALIBNET
 				connection.ChangeDatabase(encyc_str_access);
 				Dictionary<long, Item> byIdentity = new Dictionary<long, Item>();
 				string sWorkspace = wsID_access != 0 ? " where i.WID = @WID" : "";
-				using (DbDataReader reader = Query(connection, "select i.Identity, i.WID, i.Class, i.Type, m.Name, i.Name from SAItems i left join MetaData m on m.Class = i.Class and m.Type = i.Type" + sWorkspace + " order by i.Identity"))
+				using (DbDataReader reader = Query(connection, "select i.Identity, i.WID, i.Class, m.Name, i.Name from SAItems i left join MetaData m on m.Class = i.Class and m.Type = i.Type" + sWorkspace + " order by i.Identity"))
 				{
 					while (reader.Read())
 					{
-						Item it = new Item { Identity = reader.GetInt64(0), WorkspaceId = reader.GetInt64(1), Class = reader.GetInt64(2), Type = reader.GetInt64(3), TypeName = reader.IsDBNull(4) ? "" : reader.GetString(4), Name = reader.GetString(5) };
+						Item it = new Item { Identity = reader.GetInt64(0), WorkspaceId = reader.GetInt64(1), Class = reader.GetInt64(2), TypeName = reader.IsDBNull(3) ? "" : reader.GetString(3), Name = reader.GetString(4) };
 						items.Add(it);
 						byIdentity[it.Identity] = it;
 					}

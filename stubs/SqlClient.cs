@@ -156,7 +156,6 @@ namespace System.Data.SqlClient
 
 		string WorkspaceTree(long lParent)
 		{
-			Hashtable children = new Hashtable();
 			ArrayList rows = new ArrayList();
 			using (SqliteCommand select = new SqliteCommand("select ID, ParentID, Name, Baseline, Description from Workspaces order by ID", connection.Sqlite))
 			using (SqliteDataReader reader = select.ExecuteReader())
