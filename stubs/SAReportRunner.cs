@@ -140,6 +140,9 @@ namespace SALIBNET
 				{
 					root.SetAttribute("SelectClass", ClassNumber(classWhere.Item2).ToString());
 				}
+				string sSelect = select.Select == null ? "SAAllProps" : select.Select;
+				string sLabel;
+				aliases.TryGetValue(sSelect, out sLabel);
 				foreach (Item it in answer)
 				{
 					XmlElement element = doc.CreateElement("Item");
@@ -148,9 +151,6 @@ namespace SALIBNET
 					element.SetAttribute("Identity", it.Identity.ToString());
 					element.SetAttribute("Name", it.Name);
 					element.SetAttribute("WorkspaceId", it.WorkspaceId.ToString());
-					string sSelect = select.Select == null ? "SAAllProps" : select.Select;
-					string sLabel;
-					aliases.TryGetValue(sSelect, out sLabel);
 					foreach (KeyValuePair<string, string> property in it.Properties)
 					{
 						if (sSelect.Equals("SAAllProps", StringComparison.OrdinalIgnoreCase) || property.Key == sLabel)
