@@ -197,6 +197,7 @@ namespace SARestWebService
             }
             catch (Exception exp)
             {
+                wc.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 m1 = Message.CreateMessage(MessageVersion.None, "*", exp.Message);
             }
 
@@ -260,7 +261,7 @@ namespace SARestWebService
                 {
                     string sFields = sGetQuery("fields");
 
-                    sQuery = "TABULAR 1 { Select SAAllProps Where \"Class Number\" = 3 Where \"Type\" = \"" + sRestoredMinorType + "\" IGNORECASE }";
+                    sQuery = "TABULAR 1 { Select SAAllProps Where \"Class Number\" = 3 Where \"Type\" = \"" + CheckReportLiteral(sRestoredMinorType) + "\" IGNORECASE }";
                     RunLibnetReport(ref sData, sQuery, sUserName, sServerName, sEncyName, sWorkSpace, sTypeName, sBaseAddress);
 
                     if ((sData != null) && (sData.Length > 0))
@@ -298,7 +299,7 @@ namespace SARestWebService
                                 bIsShowRelativeFields = false;
                             }
 
-                            if (sRelatedInstancesPath.LastIndexOf('/') == sRelatedInstancesPath.Length - 1)
+                            if (sRelatedInstancesPath.EndsWith("/"))
                             {
                                 sRelatedInstancesPath = sRelatedInstancesPath.Substring(0, sRelatedInstancesPath.Length - 1);
                             }
@@ -352,6 +353,7 @@ namespace SARestWebService
 
             catch (Exception exp)
             {
+                wc.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 m1 = Message.CreateMessage(MessageVersion.None, "*", exp.Message);
             }
 
@@ -415,7 +417,7 @@ namespace SARestWebService
                 {
                     string sFields = sGetQuery("fields");
 
-                    sQuery = "TABULAR 1 { Select SAAllProps Where \"Class Number\" = 1 Where \"Type\" = \"" + sRestoredMinorType + "\" IGNORECASE }";
+                    sQuery = "TABULAR 1 { Select SAAllProps Where \"Class Number\" = 1 Where \"Type\" = \"" + CheckReportLiteral(sRestoredMinorType) + "\" IGNORECASE }";
                     RunLibnetReport(ref sData, sQuery, sUserName, sServerName, sEncyName,sWorkSpace,sTypeName, sBaseAddress);
 
                     if ((sData != null) && (sData.Length > 0))
@@ -512,7 +514,7 @@ namespace SARestWebService
                                 sRelatedFields = sFields;
                             }
 
-                            if (sRelatedInstancesPath.LastIndexOf('/') == sRelatedInstancesPath.Length - 1)
+                            if (sRelatedInstancesPath.EndsWith("/"))
                             {
                                 sRelatedInstancesPath = sRelatedInstancesPath.Substring(0, sRelatedInstancesPath.Length - 1);
                             }
@@ -592,6 +594,7 @@ namespace SARestWebService
 
             catch (Exception exp)
             {
+                wc.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 m1 = Message.CreateMessage(MessageVersion.None, "*", exp.Message);
             }
 
@@ -680,6 +683,7 @@ namespace SARestWebService
 
             catch (Exception exp)
             {
+                wc.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 m1 = Message.CreateMessage(MessageVersion.None, "*", exp.Message);
             }
 
@@ -742,7 +746,7 @@ namespace SARestWebService
                 {
                     string sFields = sGetQuery("fields");
 
-                    sQuery = "TABULAR 1 { Select SAAllProps Where Class = 2 JOIN Where RELATION = \"contained in\" JOIN Where Class = 1 Where Identity =" + sDDID + "}";
+                    sQuery = "TABULAR 1 { Select SAAllProps Where Class = 2 JOIN Where RELATION = \"contained in\" JOIN Where Class = 1 Where Identity =" + long.Parse(sDDID) + "}";
 
                     m1 = ProcessDDIDReport(sBaseAddress, (int)LibNetCS.SAOBJ.iOBJECT_DIAGRAM, sUserName, sFields, sURI, ref xdRestXmlDocument, sServerName,
                                       sEncyName, sWorkspace, sTypeName, sTypeName, sDDID);
@@ -817,6 +821,7 @@ namespace SARestWebService
 
             catch (Exception exp)
             {
+                wc.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 m1 = Message.CreateMessage(MessageVersion.None, "*", exp.Message);
             }
 
@@ -834,6 +839,12 @@ namespace SARestWebService
             XmlAttribute xaPngAttr = null;
             XmlAttribute xaWmfAttr = null;
             string sImageHref = "";
+
+            // a diagram that was not found, or has no identity, gets no image links
+            if (aDiagramNode == null || aDiagramNode.SelectSingleNode("Identity") == null)
+            {
+                return;
+            }
 
             sImageHref = sURI + "/Diagrams/" + aDiagramNode.Name + "/" + aDiagramNode.SelectSingleNode("Identity").InnerXml + "/Image/JPEG";
             xaJpegAttr = (XmlAttribute)aDiagramNode.OwnerDocument.CreateNode(XmlNodeType.Attribute, "_image_jpeg", "");
@@ -872,7 +883,7 @@ namespace SARestWebService
                     String sSymbID = xnSymbol.SelectSingleNode("Identity").InnerText;
                     string sHref = sURI + "/" + aSymbolNode.ParentNode.Name + "/" + sDiagramDDID + "/" + sSymbID;
                     XmlNode xnd = xnSymbol.OwnerDocument.CreateNode(XmlNodeType.Element, "href", "");
-                    xnd.InnerXml = sHref;
+                    xnd.InnerText = sHref;
                     xnSymbol.AppendChild(xnd);
                 }
             }

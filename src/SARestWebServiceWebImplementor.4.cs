@@ -90,6 +90,14 @@ namespace SARestWebService
 			}
 			catch (System.Exception)
 			{
+				if (ISReader != null)
+				{
+					ISReader.Close();
+				}
+				if (ISConnection != null)
+				{
+					ISConnection.Close();
+				}
 				WebOperationContext.Current.OutgoingResponse.StatusDescription = "Could not locate entry in sysdatabases for database '" + sEncyName + "'. No entry found with that name. Make sure that the name is entered correctly.";
 				return null;
 			}
@@ -103,7 +111,7 @@ namespace SARestWebService
 			var xEDoc = new XmlDocument();
 			string minor_type = "";
 
-			sRpttext = "TABULAR 1 { Select SAAllProps Where \"Identity\" = \"" + sDDID + "\" }";
+			sRpttext = "TABULAR 1 { Select SAAllProps Where \"Identity\" = \"" + long.Parse(sDDID) + "\" }";
 
 			RunLibnetReport(ref sRptXmlOut, sRpttext, sClientLoginName, sServerName, sEncyName, sworkspace, sDiagramTypeName, sXSLBasePath);
 			if (sRptXmlOut != null && sRptXmlOut.Length > 0)
@@ -145,7 +153,7 @@ namespace SARestWebService
 
 			
 
-			sRpttext = "TABULAR 1 { Select SAAllProps Where \"Class\" = " + classnumber + @" Where ""Identity"" = """ + sDDID + @""" }";
+			sRpttext = "TABULAR 1 { Select SAAllProps Where \"Class\" = " + classnumber + @" Where ""Identity"" = """ + long.Parse(sDDID) + @""" }";
 
 			RunLibnetReport(ref sRptXmlOut, sRpttext, sClientLoginName, sServerName, sEncyName, sworkspace, sDiagramTypeName, sURI);
 			if (sRptXmlOut == null || sRptXmlOut.Length == 0)
@@ -186,7 +194,7 @@ namespace SARestWebService
 					HasGlobal = false;
 				}
 
-				if (GlobalType.LastIndexOf('/') == GlobalType.Length - 1)
+				if (GlobalType.EndsWith("/"))
 				{
 					GlobalType = GlobalType.Substring(0, GlobalType.Length - 1);
 				}
@@ -268,6 +276,18 @@ namespace SARestWebService
 		
 
 
+
+		/// <summary>
+		/// A report text's quoted literal has no escape for a double quote, so a value holding one is refused.
+		/// </summary>
+		private static string CheckReportLiteral(string sValue)
+		{
+			if (sValue.Contains("\""))
+			{
+				throw new ArgumentException("Not a valid name: " + sValue);
+			}
+			return sValue;
+		}
 
 		private void RunLibnetReport(ref string sRptOut, string sRpt, string authname, string sServerName, string sEncyName, string strworkspace, string sDiagramTypeName, string sBasePath)
 		{

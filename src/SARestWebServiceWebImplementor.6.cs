@@ -252,6 +252,7 @@ namespace SARestWebService
 					{
 						XmlAttribute identityAttr = null;
 						XmlAttribute classAttr = null;
+						bool bAttrRequested = false;
 						foreach (XmlAttribute attr in aNode.Attributes)
 						{
 							string fldName = "@" + attr.Name;
@@ -261,10 +262,15 @@ namespace SARestWebService
 								{
 									if (field.strFieldRequested == fldName)
 									{
-										return true;
+										bAttrRequested = true;
 									}
 								}
 							}
+						}
+						// a requested attribute keeps this node as it is; the other matched nodes still follow
+						if (bAttrRequested)
+						{
+							continue;
 						}
 						identityAttr = (XmlAttribute)aNode.SelectSingleNode("@DDID");
 						classAttr = (XmlAttribute)aNode.SelectSingleNode("@Class");
@@ -358,7 +364,7 @@ namespace SARestWebService
 									{
 										childClass = int.Parse(classAttr.Value);
 									}
-									ProcessFields(URI, nClass, sClientLoginName, sFieldsRequested, ref xDoc, sServerName, sEncyName, sWorkspace, sXpath, X, ref node);
+									ProcessFields(URI, childClass, sClientLoginName, sFieldsRequested, ref xDoc, sServerName, sEncyName, sWorkspace, sXpath, X, ref node);
 								}
 							}
 						}
@@ -498,6 +504,7 @@ namespace SARestWebService
 						}
 					}
 				}
+				sqlServer.DisConnect();
 			}
 			catch (Exception ex)
 			{
@@ -536,7 +543,7 @@ namespace SARestWebService
 				{
 					sSearchXpath = tempField.Substring(0, pos1);
 				}
-				if (strTypeName.LastIndexOf('/') == (strTypeName.Length - 1))
+				if (strTypeName.EndsWith("/"))
 				{
 					strTypeName = strTypeName.Substring(0, strTypeName.Length - 1);
 				}
@@ -671,7 +678,7 @@ namespace SARestWebService
 				{
 					sTypeName = sFields;
 				}
-				if (sTypeName.LastIndexOf('/') == (sTypeName.Length - 1))
+				if (sTypeName.EndsWith("/"))
 				{
 					sTypeName = sTypeName.Substring(0, sTypeName.Length - 1);
 				}
@@ -727,7 +734,10 @@ namespace SARestWebService
 					strSubType = fldStrings[3];
 					strMinorSymbolAttrName = fldStrings[4];
 					strMinorSymbolAttrValue= fldStrings[5];
-					strSubTypeAttr= fldStrings[6];
+					if (nFld2Pos > 6)
+					{
+						strSubTypeAttr = fldStrings[6];
+					}
 					bOptimize = true;
 					break;
 			}
@@ -792,7 +802,7 @@ namespace SARestWebService
 					strMinorDiagramAttr = RestoreName(strMinorDiagramAttrName);
 					if (bOptimize)
 					{
-						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + " Where \"Type\" = \"" + strMinorDiagramAttr + "\" IGNORECASE }";
+						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + " Where \"Type\" = \"" + CheckReportLiteral(strMinorDiagramAttr) + "\" IGNORECASE }";
 					}
 					else
 					{
@@ -812,7 +822,7 @@ namespace SARestWebService
 						MultipleDefinition minority = (MultipleDefinition)MinorTypeList[minorTypeIndex];
 						strMinorDiagramAttrName = minority.strMinorTypeName;
 						strMinorDiagramAttr = RestoreName(strMinorDiagramAttrName);
-						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + " Where \"Type\" = \"" + strMinorDiagramAttr + "\" IGNORECASE }";
+						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + " Where \"Type\" = \"" + CheckReportLiteral(strMinorDiagramAttr) + "\" IGNORECASE }";
 						RunLibnetReport(ref sResult, sstatement, sClientLoginName, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sURI);
 						if (sResult != null && sResult.Length > 0 && xDoc.InnerXml.Length == 0)
 						{
@@ -855,25 +865,26 @@ namespace SARestWebService
 					{
 						XmlNode sym;
 						string key = "";
+						string sSymbolResult = string.Empty;
 						XmlNode xtempNode = mainNode.SelectSingleNode("Identity");
 						if (xtempNode != null)
 						{
 							key = xtempNode.InnerXml;
 							sstatement = "TABULAR 1 { Select SAAllProps Where Class = 2 JOIN Where RELATION = \"contained in\" JOIN Where Class = 1 Where Identity =" + key + "}";
-							RunLibnetReport(ref sResult, sstatement, sClientLoginName, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sURI);
-							if (sResult != null && sResult.Length > 0)
+							RunLibnetReport(ref sSymbolResult, sstatement, sClientLoginName, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sURI);
+							if (sSymbolResult != null && sSymbolResult.Length > 0)
 							{
 								sym = xDoc.CreateElement(strTempSymbolLabel);
 								mainNode.AppendChild(sym);
 								if (strMinorSymbolAttrName != "")
 								{
-									HandleSpecificSymbolFieldRelation(sURI, sClientLoginName, sServerName, sEncyName, sWorkspace, sSubTypeFields, sResult, strMinorDiagramAttrName, strMinorSymbolAttrValue, strMinorSymbolAttrName, ref sym, strSubTypeAttr);
+									HandleSpecificSymbolFieldRelation(sURI, sClientLoginName, sServerName, sEncyName, sWorkspace, sSubTypeFields, sSymbolResult, strMinorDiagramAttrName, strMinorSymbolAttrValue, strMinorSymbolAttrName, ref sym, strSubTypeAttr);
 								}
 								else
 								{
-									if (sResult.Length > 0)
+									if (sSymbolResult.Length > 0)
 									{
-										HandleAllSymbolFieldRelation(sURI, sClientLoginName, sServerName, sEncyName, sWorkspace, sSubTypeFields, sResult, strMinorDiagramAttrName, strMinorSymbolAttrValue, ref sym, strSubTypeAttr);
+										HandleAllSymbolFieldRelation(sURI, sClientLoginName, sServerName, sEncyName, sWorkspace, sSubTypeFields, sSymbolResult, strMinorDiagramAttrName, strMinorSymbolAttrValue, ref sym, strSubTypeAttr);
 									}
 								}
 							}

@@ -328,8 +328,8 @@ namespace SARestWebService
                 string sResult ="";
 
                 sQuery = "TABULAR 1 { WHERE Class = 2" +
-                         "WHERE \"Identity\" = " + identity + "" +
-                         "JOIN WHERE RELATION = \"contained in\"" +
+                         " WHERE \"Identity\" = " + identity + "" +
+                         " JOIN WHERE RELATION = \"contained in\"" +
                          " JOIN SELECT \"SAAllProps\" WHERE Class = 1 }";
 
                 RunLibnetReport(ref sResult,sQuery,authname,sServer,sEncyName,sWorkspace, "sample", sURI);
@@ -397,13 +397,12 @@ namespace SARestWebService
         /// <summary>
         /// Returns the configured relations whose prefixed name occurs anywhere in the request
         /// string. For example, "Symbol_Relations/" plus a cleaned relation name is matched as a
-        /// plain substring. When nothing matches, the result is null, not an empty list, so callers
-        /// test for both.
+        /// plain substring. When nothing matches, the result is an empty list.
         /// </summary>
         private ArrayList GetSelectedRelationArraylist(string sFieldRequested, string section, string prefixsearch)
         {
             string strSearch;
-            ArrayList arr = null;
+            ArrayList arr = new ArrayList();
             ArrayList arr1 = null;
             
             arr1 = GetSection(section);
@@ -413,10 +412,6 @@ namespace SARestWebService
                 strSearch = prefixsearch + CleanupName(item.RelationName);
                 if (sFieldRequested.Contains(strSearch))
                 {
-                    if (arr == null)
-                    {
-                        arr = new ArrayList();
-                    }
                     arr.Add(item);
                 }
             }
@@ -642,6 +637,7 @@ namespace SARestWebService
                 catch (Exception e)
                 {
                     string sSSP=e.Message;
+                    sqlCon.Close();
                     return null;
                 }
             }

@@ -44,6 +44,11 @@ namespace SQLDMO
 			Databases = new Databases(SqlConnection.InstanceFolder(serverName));
 		}
 
+		public void DisConnect()
+		{
+			Databases = null;
+		}
+
 		public NameList ListInstalledInstances(string serverName)
 		{
 			return new NameList(NameList.Instances());

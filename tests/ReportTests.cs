@@ -33,6 +33,7 @@ namespace SARestWebService.Tests
 			Assert.Empty(Get(Pro + "/Definitions/Nothing").SelectNodes("/Encyclopedia/Definitions/*").Cast<XmlNode>());
 			XmlDocument filtered = Get(Pro + "/Definitions/Process", "Encyclopedia/Definitions/Process(Name|prp_Cost)");
 			Assert.Equal(new[] { "Name", "prp_Cost" }, filtered.SelectNodes("//Process/*").Cast<XmlNode>().Select(n => n.Name).ToArray());
+			Assert.DoesNotContain("Receive Order", host.Get(Pro + "/Definitions/Process%22").Text);
 		}
 
 		[Fact]
@@ -46,6 +47,8 @@ namespace SARestWebService.Tests
 			Assert.Equal(host.BaseUri + Pro + "/Diagrams/Process-spa-Flow/100/201", diagram.SelectSingleNode("Symbols/Store/href").InnerText);
 			XmlDocument filtered = Get(Pro + "/Diagrams/Process-spa-Flow", "Encyclopedia/Diagrams/Process-spa-Flow(Name)");
 			Assert.Equal(new[] { "Name" }, filtered.SelectNodes("//Process-spa-Flow/*").Cast<XmlNode>().Select(n => n.Name).ToArray());
+			XmlDocument unmatched = Get(Pro + "/Diagrams/Process-spa-Flow", "Encyclopedia/Diagrams/Process-spa-Flow(Name|Diagram_Relations)");
+			Assert.Equal(new[] { "Order Handling" }, Texts(unmatched, "//Process-spa-Flow/Name"));
 		}
 
 		[Fact]
@@ -61,6 +64,7 @@ namespace SARestWebService.Tests
 			XmlDocument doc = Get(Pro + "/Definitions/Data-spa-Element/301");
 			Assert.Equal("40", doc.SelectSingleNode("/Encyclopedia/Definitions/Data-spa-Element/prp_Length").InnerText);
 			Assert.Equal(new[] { "One order" }, Texts(Get(Pro + "/Definitions/Data-spa-Element/301", "Encyclopedia/Definitions/Data-spa-Element(prp_Description)"), "//Data-spa-Element/*"));
+			Assert.DoesNotContain("Order Record", host.Get(Pro + "/Definitions/Data-spa-Element/301%22").Text);
 		}
 
 		[Fact]
@@ -74,6 +78,10 @@ namespace SARestWebService.Tests
 			XmlDocument filtered = Get(Pro + "/Diagrams/Process-spa-Flow/100", "Encyclopedia/Diagrams/Process-spa-Flow(Name|Identity)");
 			Assert.Null(filtered.SelectSingleNode("//Process-spa-Flow/prp_Description"));
 			Assert.Equal("Order Handling", filtered.SelectSingleNode("//Process-spa-Flow/Name").InnerText);
+			XmlElement highlighted = (XmlElement)doc.SelectSingleNode("//Process-spa-Flow/Diagram_Relations/Highlights");
+			Assert.Equal(host.BaseUri + Pro + "/Diagrams/Process-spa-Flow/100/201", highlighted.GetAttribute("href"));
+			Assert.DoesNotContain("Order Handling", host.Get(Pro + "/Diagrams/Process-spa-Flow/100%22").Text);
+			Assert.NotNull(Get(Pro + "/Diagrams/Process-spa-Flow/300").SelectSingleNode("/Encyclopedia/Diagrams"));
 		}
 
 		[Fact]
@@ -106,6 +114,13 @@ namespace SARestWebService.Tests
 			XmlElement image = (XmlElement)Get(Pro, "Encyclopedia/Diagrams/Process-spa-Flow(Name|@_image_png)").SelectSingleNode("//Process-spa-Flow");
 			Assert.EndsWith("/Process-spa-Flow/100/Image/PNG", image.GetAttribute("_image_png"));
 			Assert.Equal("", image.GetAttribute("_image_jpeg"));
+			XmlDocument contexts = Get(Pro, "Encyclopedia/Diagrams/Context(@_image_png|prp_Description)");
+			Assert.Equal(new[] { "prp_Description" }, contexts.SelectNodes("//Diagrams/Context[prp_Description]/*").Cast<XmlNode>().Select(n => n.Name).ToArray());
+			foreach (string symbols in new[] { "Symbols/Process/Symbol_Relations", "Symbols/Process/Symbol_Relations/Name" })
+			{
+				XmlDocument symbolFields = Get(Pro, "Encyclopedia/Diagrams/Process-spa-Flow/" + symbols);
+				Assert.Equal(new[] { "Receive Order", "Ship" }, Texts(symbolFields, "//Process-spa-Flow/Symbols/Process/Name"));
+			}
 		}
 	}
 }
