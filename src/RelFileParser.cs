@@ -82,15 +82,15 @@ namespace SARestWebService
 
                     RelationConfig relationconfig;
 
-                    // Every child node is read, so comments or text nodes under the section also
-                    // go through FillRelationInfo.
-                    foreach (XmlNode diagvalnode in diagrelnode.ChildNodes)
+                    // Only the element children are read; comments and text nodes under the
+                    // section are passed over.
+                    foreach (XmlNode diagvalnode in diagrelnode.SelectNodes("*"))
                     {
                         relationconfig = FillRelationInfo(diagvalnode);
                         _diagramrelconfig.Add(relationconfig);
                     }
 
-                    foreach (XmlNode symbvalnode in symbolrelnode.ChildNodes)
+                    foreach (XmlNode symbvalnode in symbolrelnode.SelectNodes("*"))
                     {
                         relationconfig = FillRelationInfo(symbvalnode);
                         _symbolrelconfig.Add(relationconfig);

@@ -57,10 +57,10 @@ namespace SARestWebService
 
 		public string RestoreName(string sName)
 		{
-			// Tokens are replaced before DecodeName, reversing the order of CleanupName. A name
-			// that already contained text such as "-spa-" before cleanup comes back changed, for
-			// example with a space in its place.
-			String sNewName = sName.Replace("-spa-", " ");
+			// DecodeName runs first, reversing the order of CleanupName, so a token whose leading
+			// dash EncodeName escaped is found again. A name that already contained text such as
+			// "-spa-" before cleanup comes back changed, for example with a space in its place.
+			String sNewName = XmlConvert.DecodeName(sName).Replace("-spa-", " ");
             sNewName = sNewName.Replace("-opb-", "(");
             sNewName = sNewName.Replace("-que-", "?");
             sNewName = sNewName.Replace("-per-", "%");
@@ -72,7 +72,6 @@ namespace SARestWebService
             sNewName = sNewName.Replace("-amp-", "&");
             sNewName = sNewName.Replace("-col-", ":");
             sNewName = sNewName.Replace("-quo-", "'");
-			sNewName = XmlConvert.DecodeName(sNewName);
 			return sNewName;
 		}
 

@@ -89,6 +89,7 @@ namespace SARestWebService
             }
             catch (Exception ex)
             {
+                context.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 aMessage = Message.CreateMessage(MessageVersion.None, "*", ex.Message);
             }
             return aMessage;
@@ -104,6 +105,7 @@ namespace SARestWebService
             string strMinorTypeName = RestoreName(sTypeName);
             string strClientLogin = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
             Byte[] buffer= null;
+            string strTempSVGFile = "";
             try
             {
 
@@ -147,11 +149,12 @@ namespace SARestWebService
                     if (bFileFound == true)
                     {
                         buffer = System.IO.File.ReadAllBytes(sTempPath);
+                        DeleteTempFile(sTempPath);
                     }
                 }
                 else if ((strIMagetype == "JPEG") || (strIMagetype == "PNG"))
                 {
-                    string strTempSVGFile = System.IO.Path.GetTempFileName();
+                    strTempSVGFile = System.IO.Path.GetTempFileName();
                     bFileFound = GetSVGFile(strClientLogin, sServerName, sEncyName, sWorkspace, sDDID, sBaseUri, ref sTempPath);
 
                     if (bFileFound == true)
@@ -187,6 +190,8 @@ namespace SARestWebService
                 System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.ContentType = "Text";
                 System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
             }
+            // the temp file is gone on every path: not found, failed conversion or read
+            DeleteTempFile(strTempSVGFile);
             GC.Collect();
             if (buffer != null)
             {
@@ -274,6 +279,7 @@ namespace SARestWebService
             }
             catch (Exception ex)
             {
+                context.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
                 aMessage = Message.CreateMessage(MessageVersion.None, "*", ex.Message);
                 return aMessage;
             }
@@ -420,9 +426,9 @@ namespace SARestWebService
                 SetupConnectionString(ref sConnection, sServer, sClientLoginName, ref bInegratedSecurity);
                 aConnection = new SqlConnection(sConnection);
                 aConnection.Open();
-                aConnection.ChangeDatabase(sEncyName);
                 try
                 {
+                    aConnection.ChangeDatabase(sEncyName);
                     SqlCommand aCommand = new SqlCommand(sProfessionlCheckSQL, (SqlConnection)aConnection);
                     SqlDataReader aReader = aCommand.ExecuteReader();
                     if (aReader.HasRows)
@@ -690,8 +696,7 @@ namespace SARestWebService
                     //return Invalid as its not a valid ency
                     if (bReturnInvalid == false)
                     {
-                        XmlNodeReader xnr = new XmlNodeReader(oFinalXSLT.DocumentElement);
-                        aMessage = Message.CreateMessage(MessageVersion.None, "*", xnr);
+                        aMessage = Message.CreateMessage(MessageVersion.None, "*", WebOperationContext.Current.OutgoingResponse.StatusDescription);
                         return aMessage;
                     }
                 }

@@ -69,7 +69,6 @@ namespace SARestWebService
                     sRptOut = sRptOut + " xmlns:xs=\"http://www.w3.org/2001/XMLSchema\">\n";
                     sRptOut = sRptOut + "<xs:element type=\"Encyclopedia\" name=\"Encyclopedia\">\n";
                     sRptOut = sRptOut + "<xs:complexType name =\"Encyclopedia\">\n";
-                    sRptOut = sRptOut + "<xs:attribute name=\"name\" type=\"xs:string\" use=\"required\" />";
                     sRptOut = sRptOut + "<xs:sequence>\n";
                     sRptOut = sRptOut + "<xs:element name=\"Workspace\">\n";
                     sRptOut = sRptOut + "<xs:attribute name=\"Name\" type=\"xs:string\" use=\"required\" />";
@@ -464,9 +463,10 @@ namespace SARestWebService
                             sRptOut = sRptOut + "</xs:element>\n";
                         }
 
-                        // This closes the Encyclopedia element. The Workspace element was closed
-                        // right after its attributes.
+                        // This closes the Encyclopedia element, whose name attribute follows its
+                        // sequence. The Workspace element was closed right after its attributes.
                         sRptOut = sRptOut + "</xs:sequence>\n";
+                        sRptOut = sRptOut + "<xs:attribute name=\"name\" type=\"xs:string\" use=\"required\" />";
                         sRptOut = sRptOut + "</xs:complexType>\n";
                         sRptOut = sRptOut + "</xs:element>\n";
 

@@ -253,9 +253,13 @@ namespace SARestWebService
                             { // To prevent repetitions 
                                 string sval = annotatedValue;
                                 // When full XSD is requested, GetSymbolComplexName is not called.
-                                // The element type then stays empty and the annotation is the raw
-                                // type name.
-                                if (!bIncludeXSD)
+                                // The element type is then the symbol's own type name and the
+                                // annotation is the raw type name.
+                                if (bIncludeXSD)
+                                {
+                                    sSymbolComplexTypeName = GetPrefixForGivenClassType(2) + sSymbolType;
+                                }
+                                else
                                 {
                                     sSymbolComplexTypeName = sSymbolType;
                                     sSymbolComplexTypeName = GetSymbolComplexName(
@@ -616,6 +620,7 @@ namespace SARestWebService
             }
             proc.Start();
             proc.WaitForExit();
+            proc.Close();
             return true;
         }
 
@@ -659,6 +664,7 @@ namespace SARestWebService
             }
             proc.Start();
             proc.WaitForExit();
+            proc.Close();
             return true;
         }
 
@@ -724,9 +730,9 @@ namespace SARestWebService
                 DbConnection conn = null;
                 DbCommand cmd;
                 string connectionString = "";
-                // The stored name is derived by replacing ".DGX". The replacement is
-                // case-sensitive, so a lowercase ".dgx" would not be found.
-                string strWMFName = fileName.Replace(".DGX", ".WMF");
+                // The stored name is the DGX file's name with the extension ".WMF", whatever the
+                // case of ".dgx".
+                string strWMFName = Path.ChangeExtension(fileName, ".WMF");
                 string strSQL = "select data from files where name = @Name";
                 isEncyclopediaEnabled = IsEncyclopediaWorkspaceEnabled(sClientLoginName, sServer, sEncyName);
                 if (isEncyclopediaEnabled)

@@ -11,6 +11,8 @@ namespace SARestWebService
 	public class Service1 : ServiceBase
 	{
 		private System.ComponentModel.IContainer components;
+		// The host lives as long as the service runs, so that OnStop can close it.
+		private WebServiceHost wsHost = null;
 
 		public Service1() {
 			InitializeComponent();
@@ -22,7 +24,6 @@ namespace SARestWebService
 			try
 			{
 				WebHttpBinding wsBinding = null;
-				WebServiceHost wsHost = null;
 				string strPort = "";
 
 				string strSAUri = "";
@@ -96,10 +97,16 @@ namespace SARestWebService
 			}
 			catch(Exception ex)
 			{
-				// Startup errors go only to the console, so when the process runs as a service
-				// they are not seen.
+				// The error goes to the console, and is thrown on so that the service does not
+				// report started; the service control manager logs it.
 				System.Console.WriteLine("Falied to start SA Rest Service. The reason is mentioned below");
                 System.Console.WriteLine(ex.Message);
+				if (wsHost != null)
+				{
+					wsHost.Abort();
+					wsHost = null;
+				}
+				throw;
 			}
 
 
@@ -107,6 +114,11 @@ namespace SARestWebService
 
 		protected override void OnStop()
 		{
+			if (wsHost != null)
+			{
+				wsHost.Close();
+				wsHost = null;
+			}
 		}
 
         protected override void Dispose(bool disposing)

@@ -98,6 +98,7 @@ namespace SARestWebService.Tests
 			Assert.Contains("type=\"xs:time\" name=\"prp_Start-spa-Time\"", definition);
 			Assert.Contains("type=\"Def_Data-spa-Element\" name=\"Data-spa-Element\"", definition);
 			Assert.DoesNotContain("prp_Total", definition);
+			Assert.True(definition.LastIndexOf("</xs:sequence>") < definition.IndexOf("<xs:attribute name=\"name\""), definition);
 			string diagram = host.Get("/SQL/SAENCY/ProEncy/1/Diagrams/Process-spa-Flow?metadata=schema").Text;
 			Assert.Contains("type=\"Sym_Store\" maxOccurs=\"unbounded\" name=\"Store\"", diagram);
 			Assert.Contains("name=\"_image_jpeg\"", diagram);

@@ -15,6 +15,14 @@ namespace SARestWebService.Tests
 		}
 
 		[Fact]
+		public void SecondCopyOnTheSamePortFailsToStart()
+		{
+			var second = host.Run("timeout", "30 mono-service --debug -l:second.lock SARestWebService.exe");
+			Assert.True(second.Item1 == 1, second.Item2);
+			Assert.Contains("Falied to start", second.Item2);
+		}
+
+		[Fact]
 		public void RootAnswersBadRequestWithItsHeader()
 		{
 			Reply reply = host.Get("/");

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -34,6 +35,7 @@ namespace SARestWebService.Tests
 			Reply reply = host.Get(Payments + "WMF", "alice");
 			Assert.Equal(200, reply.Status);
 			Assert.Equal(new byte[] { 0xD7, 0xCD, 0xC6, 0x9A }, reply.Bytes.Take(4).ToArray());
+			Assert.Empty(Directory.GetFiles(host.Folder, "*.tmp"));
 		}
 
 		[Fact]
@@ -45,6 +47,7 @@ namespace SARestWebService.Tests
 				Assert.Equal(404, reply.Status);
 				Assert.Empty(reply.Bytes);
 			}
+			Assert.Empty(Directory.GetFiles(host.Folder, "*.tmp"));
 		}
 	}
 }

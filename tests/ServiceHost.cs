@@ -63,6 +63,7 @@ namespace SARestWebService.Tests
 				RedirectStandardError = true,
 			};
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			start.EnvironmentVariables["TMPDIR"] = Folder;
 			start.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
 			return start;
 		}
