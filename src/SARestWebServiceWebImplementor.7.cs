@@ -79,7 +79,7 @@ namespace SARestWebService
                         // "Symbol_Relations/" prefix. If none match, the required-relations string
                         // is searched without a prefix instead.
                         arr = GetSelectedRelationArraylist(sFieldsRequested, "Relations/Symbol", @"Symbol_Relations/");
-                        if (arr == null || arr.Count == 0)
+                        if (arr.Count == 0)
                         {
                             arr = GetSelectedRelationArraylist(sRequiredRel, "Relations/Symbol", "");
                         }
@@ -163,7 +163,7 @@ namespace SARestWebService
                         {
                             arr = null;
                             arr = GetSelectedRelationArraylist(sFieldsRequested, "Relations/Symbol", @"Symbol_Relations/");
-                            if (arr == null || arr.Count == 0)
+                            if (arr.Count == 0)
                             {
                                 arr = GetSelectedRelationArraylist(sRequiredRel, "Relations/Symbol", "");
                             }
@@ -225,7 +225,7 @@ namespace SARestWebService
                 // Relations named in the field list under "Diagram_Relations/" win. The
                 // required-relations string is only used when none of them match.
                 arr = GetSelectedRelationArraylist(sFieldsRequested, "Relations/Diagram", @"Diagram_Relations/");
-                if (arr == null || arr.Count == 0)
+                if (arr.Count == 0)
                 {
                     arr = GetSelectedRelationArraylist(sRequiredRel, "Relations/Diagram", "");
                 }
