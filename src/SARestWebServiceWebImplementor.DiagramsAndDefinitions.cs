@@ -48,11 +48,11 @@ namespace SARestWebService
 
                 if (query == "schema")
                 {
-                    bool bIsValidEncyclopedia = false;
-                    bool bIsWorkSpace = false;
-                    bool isValidEncyclopedia = IsValidEncylopedia(sServerName, sEncyName, sUserName, ref bIsValidEncyclopedia, ref bIsWorkSpace);
+                    bool bEnterpriseEncy = false;
+                    bool bValidSchema = false;
+                    bool isValidEncyclopedia = IsValidEncylopedia(sServerName, sEncyName, sUserName, ref bEnterpriseEncy, ref bValidSchema);
 
-                    if ((!isValidEncyclopedia) || (!bIsWorkSpace))
+                    if ((!isValidEncyclopedia) || (!bValidSchema))
                     {
                         m1 = Message.CreateMessage(MessageVersion.None, "*",
                               WebOperationContext.Current.OutgoingResponse.StatusDescription);

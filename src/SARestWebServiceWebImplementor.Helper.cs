@@ -35,11 +35,11 @@ namespace SARestWebService
             DbConnection conMetadata = null;
             DbCommand cmdMetaData = null;
             DbDataReader drMetaData = null;
-            string strSql = "";
+            string strConnection = "";
             // The lookup uses the restored name, while the result is built from the encoded forms
             // that were passed in.
             string SymbolTypeName = RestoreName(Encodesymboltype);
-            bool bSaveFailoverPartner = false;
+            bool bWinSecurity = false;
             int nRowCount = 0;
             // Class 2 rows are symbol types. Only the number of matching rows matters, so the
             // MetaItem column is never read.
@@ -50,9 +50,9 @@ namespace SARestWebService
 
             try
             {
-                strSql = "";
-                SetupConnectionString(ref strSql, sServerName, sClientLoginName, ref bSaveFailoverPartner);
-                conMetadata = new SqlConnection(strSql);
+                strConnection = "";
+                SetupConnectionString(ref strConnection, sServerName, sClientLoginName, ref bWinSecurity);
+                conMetadata = new SqlConnection(strConnection);
                 conMetadata.Open();
                 conMetadata.ChangeDatabase(sEncyName);
                 cmdMetaData = conMetadata.CreateCommand();
@@ -725,7 +725,7 @@ namespace SARestWebService
             fileName = GetDGXFileName(sClientLoginName, sServer, sEncyName, workspace, ddid, sXSLBasePath);
             if (fileName != "")
             {
-                bool bSaveFailoverPartner = false;
+                bool bWinSecurity = false;
                 bool isEncyclopediaEnabled = false;
                 DbConnection conn = null;
                 DbCommand cmd;
@@ -741,7 +741,7 @@ namespace SARestWebService
                     // long.Parse keeps the concatenated value numeric.
                     strSQL = "select data from files where name = @Name and WID =" + long.Parse(workspace);
                 }
-                SetupConnectionString(ref connectionString, sServer, sClientLoginName, ref bSaveFailoverPartner);
+                SetupConnectionString(ref connectionString, sServer, sClientLoginName, ref bWinSecurity);
                 conn = new SqlConnection(connectionString);
                 conn.Open();
                 conn.ChangeDatabase(sEncyName);

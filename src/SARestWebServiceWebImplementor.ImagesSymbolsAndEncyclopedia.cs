@@ -418,12 +418,12 @@ namespace SARestWebService
             bool bIsValidEncyclopedia = false;
             try
             {
-                bool bInegratedSecurity=false;
+                bool bIntegratedSecurity=false;
                 string sConnection = "";
                 DbConnection aConnection = null;
                 string sProfessionlCheckSQL = "select * from saproperties";
                 string strSQLServer = GetFullSQLInstanceName(sServer);
-                SetupConnectionString(ref sConnection, sServer, sClientLoginName, ref bInegratedSecurity);
+                SetupConnectionString(ref sConnection, sServer, sClientLoginName, ref bIntegratedSecurity);
                 aConnection = new SqlConnection(sConnection);
                 aConnection.Open();
                 try
@@ -454,12 +454,12 @@ namespace SARestWebService
                             }
                             if (saproperty == SARestWebServiceEntryPoint.STR_SAENCY_SCHEMAVERSION)
                             {
-                                Int32 INTemp=0;
-                                bool bTemp=false;
-                                bTemp = int.TryParse(savalue, out INTemp);
-                                if (bTemp == true)
+                                Int32 nSchemaVersion=0;
+                                bool bParsed=false;
+                                bParsed = int.TryParse(savalue, out nSchemaVersion);
+                                if (bParsed == true)
                                 {
-                                    if (INTemp >= 10)
+                                    if (nSchemaVersion >= SARestWebServiceEntryPoint.SCHEMAVERSION)
                                     {
                                         bValidSchema = true;
                                     }
@@ -521,12 +521,12 @@ namespace SARestWebService
         private string GetaMetaItemSQL(string sServer, string sEncyName, string sClientLoginName, Int32 nclass, string sminortype)
         {
             bool bEnterpriseEncy = false;
-            bool bReturnInValid = false;
+            bool bValidSchema = false;
             string strSQL = "";
-            bool bValidEncy = IsValidEncylopedia(sServer, sEncyName ,sClientLoginName,ref bEnterpriseEncy,ref bReturnInValid);
+            bool bValidEncy = IsValidEncylopedia(sServer, sEncyName ,sClientLoginName,ref bEnterpriseEncy,ref bValidSchema);
             if (!bValidEncy)
                 return null;
-            if (!bReturnInValid)
+            if (!bValidSchema)
                 return null;
             if (bEnterpriseEncy)
             {
@@ -558,11 +558,11 @@ namespace SARestWebService
             XmlDocument oFinalXSLT = null;
             Message aMessage = null;
             bool bEnterpriseEncy=false ;
-            bool bReturnInvalid=false;
-            bool resultIsValidEncy = IsValidEncylopedia(sServerName, sEncyName, sClientLoginName, ref bEnterpriseEncy, ref bReturnInvalid);
+            bool bValidSchema=false;
+            bool resultIsValidEncy = IsValidEncylopedia(sServerName, sEncyName, sClientLoginName, ref bEnterpriseEncy, ref bValidSchema);
             try
             {
-                if ((resultIsValidEncy == true) && (bReturnInvalid != false))
+                if ((resultIsValidEncy == true) && (bValidSchema != false))
                 {
                     oFinalXSLT = new XmlDocument();
                     xmlOutputDoc = "<?xml version=\"1.0\" encoding=\"UTF-16\" ?>";
@@ -694,7 +694,7 @@ namespace SARestWebService
                 else
                 {
                     //return Invalid as its not a valid ency
-                    if (bReturnInvalid == false)
+                    if (bValidSchema == false)
                     {
                         aMessage = Message.CreateMessage(MessageVersion.None, "*", WebOperationContext.Current.OutgoingResponse.StatusDescription);
                         return aMessage;

@@ -595,9 +595,9 @@ namespace SARestWebService
             System.Data.Common.DbDataReader sqlReader;
             bool bEnabled;
             string sRes = "";
-            bool bIsIp = false;
+            bool bWinSecurity = false;
             
-            SetupConnectionString(ref sConnectStr, sServer, authname,ref bIsIp);
+            SetupConnectionString(ref sConnectStr, sServer, authname,ref bWinSecurity);
             bEnabled = IsEncyclopediaWorkspaceEnabled(authname,sServer,sEncyName);
             if (bEnabled == true)
             {

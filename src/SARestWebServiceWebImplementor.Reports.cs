@@ -36,18 +36,18 @@ namespace SARestWebService
 			string nameMetadata = "";
 			ArrayList minorTypeArrayList = null;
 			bool ency = false;
-			bool IsWorkspaceEnabled = false;
-			bool bDBAuthority = false;
+			bool bEnterpriseEncy = false;
+			bool bValidSchema = false;
 
 			try
 			{
-				ency = IsValidEncylopedia(sServerName, sEncyName, sClientLoginName, ref IsWorkspaceEnabled, ref bDBAuthority);
+				ency = IsValidEncylopedia(sServerName, sEncyName, sClientLoginName, ref bEnterpriseEncy, ref bValidSchema);
 
 				if (ency)
 				{
-					if (bDBAuthority)//only goes to DB if the client has DB authority
+					if (bValidSchema)//only goes to DB if the encyclopedia schema is valid
 					{
-						nameMetadata = GetNameMetadata(sClientLoginName, IsWorkspaceEnabled, nclassnumber);
+						nameMetadata = GetNameMetadata(sClientLoginName, bEnterpriseEncy, nclassnumber);
 						sCommand = "";
 						SetupConnectionString(ref sCommand, sServerName, sClientLoginName, ref bWinsecurity);
 						ISConnection = new SqlConnection(sCommand);
@@ -291,7 +291,7 @@ namespace SARestWebService
 
 		private void RunLibnetReport(ref string sRptOut, string sRpt, string authname, string sServerName, string sEncyName, string strworkspace, string sDiagramTypeName, string sBasePath)
 		{
-			bool bDebugMode = false;
+			bool bWinSecurity = false;
 			sRptOut = string.Empty;
 			string sMessage = string.Empty;
 
@@ -309,7 +309,7 @@ namespace SARestWebService
 
 				SALIBNET.SAReportRunner saRunner = new SALIBNET.SAReportRunner();
 				
-				SetupConnectionString(ref sConnect, sServerName, authname, ref bDebugMode);
+				SetupConnectionString(ref sConnect, sServerName, authname, ref bWinSecurity);
 
 				saRunner.encyc_str_access = sEncyName;
 				saRunner.server_str_access = strServerName;

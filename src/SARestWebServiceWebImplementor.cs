@@ -344,12 +344,12 @@ namespace SARestWebService
 			string sAuthUser = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
 			Message replyMessage = null;
 
-			bool bValidEncys = false;
-			bool bEncyAuthorized = false;
-			bool bIsValidEncy = IsValidEncylopedia(sServerName, sEncyName, sAuthUser, ref bValidEncys, ref bEncyAuthorized);
+			bool bEnterpriseEncy = false;
+			bool bValidSchema = false;
+			bool bIsValidEncy = IsValidEncylopedia(sServerName, sEncyName, sAuthUser, ref bEnterpriseEncy, ref bValidSchema);
 			try
 			{
-				if (!bIsValidEncy || !bEncyAuthorized)
+				if (!bIsValidEncy || !bValidSchema)
 				{
 					replyMessage = Message.CreateMessage(MessageVersion.None, "*", WebOperationContext.Current.OutgoingResponse.StatusDescription);
 					return replyMessage;
@@ -485,13 +485,13 @@ namespace SARestWebService
 		{
 			WebOperationContext wc = WebOperationContext.Current;
 			string sAuthUser = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
-			bool bbValidEncy=false;
-			bool bbEncyAuthorized=false;
-			bool bIsValidEncy=IsValidEncylopedia(sServerName,sEncyName,sAuthUser,ref bbValidEncy,ref bbEncyAuthorized);
+			bool bEnterpriseEncy=false;
+			bool bValidSchema=false;
+			bool bIsValidEncy=IsValidEncylopedia(sServerName,sEncyName,sAuthUser,ref bEnterpriseEncy,ref bValidSchema);
 			Message replyMessage = null;
 			try
 			{
-				if(!bIsValidEncy || !bbEncyAuthorized)
+				if(!bIsValidEncy || !bValidSchema)
 				{
 					replyMessage=Message.CreateMessage( MessageVersion.None,"*",wc.OutgoingResponse.StatusDescription);
 					return replyMessage;
@@ -610,10 +610,10 @@ namespace SARestWebService
 				{
 
 					#region Security Check
-					bool bbValidEncy=false;
-					bool bbEncyAuthorized=false;
-					bool bbIsValidEncy=IsValidEncylopedia(sServerName,sEncyName,sAuthUser,ref bbValidEncy,ref bbEncyAuthorized);
-					if(!bbIsValidEncy || !bbEncyAuthorized)
+					bool bEnterpriseEncy=false;
+					bool bValidSchema=false;
+					bool bIsValidEncy=IsValidEncylopedia(sServerName,sEncyName,sAuthUser,ref bEnterpriseEncy,ref bValidSchema);
+					if(!bIsValidEncy || !bValidSchema)
 					{
 						replyMessage = Message.CreateMessage(MessageVersion.None, "*", WebOperationContext.Current.OutgoingResponse.StatusDescription);
 						return replyMessage;
