@@ -40,7 +40,7 @@ namespace SARestWebService
                 string sBaseUri = "";
                 sXSLBasePath = sXSLBasePath + @"/SQL/" + sServerName + @"/" + sEncyName + @"/" + sWorkspace;
                 sBaseUri = sBaseUri + sXSLBasePath + @"/Diagrams";
-                XmlDocument oFinalXSLT = new XmlDocument();
+                XmlDocument oResultDoc = new XmlDocument();
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.OK;
                 if (sGetQuery("metadata") == "schema")
                 {
@@ -50,7 +50,7 @@ namespace SARestWebService
                         GetXSDForGivenMinorType(ref strOutput, sQuery, sServerName, strClientLogin, sEncyName, 1, sBaseUri, "");
                         if (strOutput != string.Empty)
                         {
-                            oFinalXSLT.InnerXml = strOutput;
+                            oResultDoc.InnerXml = strOutput;
                         }
                         else
                         {
@@ -65,16 +65,16 @@ namespace SARestWebService
                     if (bFileFound == true)
                     {
                         string sXmlString = "";
-                        oFinalXSLT.Load(sTempPath);
-                        sXmlString = oFinalXSLT.InnerXml;
+                        oResultDoc.Load(sTempPath);
+                        sXmlString = oResultDoc.InnerXml;
                         sXmlString = sXmlString.Replace("<svg", "<svg xmlns=\"http://www.w3.org/2000/svg\" ");
-                        oFinalXSLT.InnerXml = sXmlString;
+                        oResultDoc.InnerXml = sXmlString;
                     }
                 }
                 GC.Collect();
-                if (oFinalXSLT != null && oFinalXSLT.DocumentElement != null && oFinalXSLT.DocumentElement.ChildNodes != null && oFinalXSLT.DocumentElement.ChildNodes.Count > 0)
+                if (oResultDoc != null && oResultDoc.DocumentElement != null && oResultDoc.DocumentElement.ChildNodes != null && oResultDoc.DocumentElement.ChildNodes.Count > 0)
                 {
-                    XmlNodeReader xnr = new XmlNodeReader(oFinalXSLT.DocumentElement);
+                    XmlNodeReader xnr = new XmlNodeReader(oResultDoc.DocumentElement);
                     aMessage = Message.CreateMessage(MessageVersion.None, "*", xnr);
                 }
                 else
@@ -114,7 +114,7 @@ namespace SARestWebService
                 string sBaseUri = "";
                 sBaseUri = sXSLBasePath + @"/SQL/" + sServerName + @"/" + sEncyName + @"/" + sWorkspace;
                 sBaseUri = sBaseUri + @"/Diagrams";
-                XmlDocument oFinalXSLT = new XmlDocument();
+                XmlDocument oResultDoc = new XmlDocument();
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.OK;
                 if (sGetQuery("metadata") == "schema")
                 {
@@ -124,7 +124,7 @@ namespace SARestWebService
                         GetXSDForGivenMinorType(ref strOutput, sQuery, sServerName, strClientLogin, sEncyName, 1, sBaseUri, "");
                         if (strOutput != string.Empty)
                         {
-                            oFinalXSLT.InnerXml = strOutput;
+                            oResultDoc.InnerXml = strOutput;
                         }
                         else
                         {
@@ -160,11 +160,11 @@ namespace SARestWebService
                     if (bFileFound == true)
                     {
                         string sXmlString = "";
-                        oFinalXSLT.Load(sTempPath);
-                        sXmlString = oFinalXSLT.InnerXml;
+                        oResultDoc.Load(sTempPath);
+                        sXmlString = oResultDoc.InnerXml;
                         sXmlString = sXmlString.Replace("<svg", "<svg xmlns=\"http://www.w3.org/2000/svg\" ");
-                        oFinalXSLT.InnerXml = sXmlString;
-                        oFinalXSLT.Save(strTempSVGFile);
+                        oResultDoc.InnerXml = sXmlString;
+                        oResultDoc.Save(strTempSVGFile);
 
                         if (strIMagetype == "JPEG")
                         {
@@ -226,7 +226,7 @@ namespace SARestWebService
                 string strSymbolType = GetMinorTypeForGivenDDID(strClientLogin, sServerName, sEncyName, sWorkspace, sTypeName, sBaseUri, sSymbolDDID);
                 strSymbolType = RestoreName(strSymbolType);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.OK;
-                XmlDocument oFinalXSLT = new XmlDocument();
+                XmlDocument oResultDoc = new XmlDocument();
                 if (sGetQuery("metadata") == "schema")
                 {
                     String sQuery = GetaMetaItemSQL(sServerName, sEncyName, strClientLogin, 2, strSymbolType);
@@ -235,7 +235,7 @@ namespace SARestWebService
                         GetXSDForGivenMinorType(ref strOutput, sQuery, sServerName, strClientLogin, sEncyName, 2, sBaseUri, sTypeName);
                         if (strOutput != string.Empty)
                         {
-                            oFinalXSLT.InnerXml = strOutput;
+                            oResultDoc.InnerXml = strOutput;
                         }
                         else
                         {
@@ -246,25 +246,25 @@ namespace SARestWebService
                 else
                 {
                     string sPropertyOption = sGetQuery("fields");
-                    aMessage = ProcessDDIDReport( sXSLBasePath,2, strClientLogin, sPropertyOption, sBaseUri, ref oFinalXSLT, sServerName, sEncyName, sWorkspace, "SymbolProperties",sTypeName, sSymbolDDID);
-                    if (oFinalXSLT.DocumentElement != null)
+                    aMessage = ProcessDDIDReport( sXSLBasePath,2, strClientLogin, sPropertyOption, sBaseUri, ref oResultDoc, sServerName, sEncyName, sWorkspace, "SymbolProperties",sTypeName, sSymbolDDID);
+                    if (oResultDoc.DocumentElement != null)
                     {
                         XmlNode oNode = null;
                         string strSearchNodePath = "//Encyclopedia/Diagrams/" + sTypeName + @"/Symbols/" + CleanupName(strSymbolType);
-                        oNode = oFinalXSLT.SelectSingleNode(strSearchNodePath);
+                        oNode = oResultDoc.SelectSingleNode(strSearchNodePath);
                         if (oNode != null && oNode.ParentNode != null)
                         {
                             XmlNode oParentNode = oNode.ParentNode;
                             CreateSymbolhrefNode(sBaseUri, sDiagramDDID, ref oParentNode);
                             GetDefinitionXMLForGivenSymbolNode(sServerName, sEncyName, sWorkspace, sTypeName, strClientLogin, sXSLBasePath, oNode);
-                            GetAllSymbolRelation(sXSLBasePath, strClientLogin, sServerName, sEncyName, sWorkspace, oFinalXSLT, sTypeName, CleanupName(strSymbolType));
+                            GetAllSymbolRelation(sXSLBasePath, strClientLogin, sServerName, sEncyName, sWorkspace, oResultDoc, sTypeName, CleanupName(strSymbolType));
                         }
                     }
                 }
                 GC.Collect();
-                if (oFinalXSLT != null && oFinalXSLT.DocumentElement != null && oFinalXSLT.DocumentElement.ChildNodes != null && oFinalXSLT.DocumentElement.ChildNodes.Count > 0)
+                if (oResultDoc != null && oResultDoc.DocumentElement != null && oResultDoc.DocumentElement.ChildNodes != null && oResultDoc.DocumentElement.ChildNodes.Count > 0)
                 {
-                    XmlNodeReader xnr = new XmlNodeReader(oFinalXSLT.DocumentElement);
+                    XmlNodeReader xnr = new XmlNodeReader(oResultDoc.DocumentElement);
                     aMessage = Message.CreateMessage(MessageVersion.None, "*", xnr);
                 }
                 else
@@ -542,20 +542,18 @@ namespace SARestWebService
         private Message GenerateXSD4SQLEncy(string sClientLoginName, string sServerName, string sEncyName, string sXSLBasePath)
         {
           
-            ArrayList strMinorTypes = null;
-            ArrayList strMinorTypes1 = null;
+            ArrayList arrMinorTypes = null;
+            ArrayList arrSymbolDiagramRelations = null;
             ArrayList arrSymbolList = null;
             string xmlOutputDoc = string.Empty;
-            string strOutput = "";
-            string strOutput1 = "";
-            string strOutput2 = "";
-            string strOutputSymbol = "";
-            string strOutputSymbol1 = "";
+            string strDefinitionTypes = "";
+            string strDiagramTypes = "";
+            string strSymbolTypes = "";
+            string strRelatedTypes = "";
 
-            string strTest1 = "";
-            string strTest2 = "";
-            string strTest3 = "";
-            XmlDocument oFinalXSLT = null;
+            string strTypeXSD = "";
+            string strRelatedXSD = "";
+            XmlDocument oResultDoc = null;
             Message aMessage = null;
             bool bEnterpriseEncy=false ;
             bool bValidSchema=false;
@@ -564,7 +562,7 @@ namespace SARestWebService
             {
                 if ((resultIsValidEncy == true) && (bValidSchema != false))
                 {
-                    oFinalXSLT = new XmlDocument();
+                    oResultDoc = new XmlDocument();
                     xmlOutputDoc = "<?xml version=\"1.0\" encoding=\"UTF-16\" ?>";
                     xmlOutputDoc = xmlOutputDoc + "<xs:schema elementFormDefault=\"qualified\" targetNamespace=\"" + sXSLBasePath + "\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"" + sXSLBasePath + "\">\n";
                     xmlOutputDoc = xmlOutputDoc + "<xs:element type=\"Encyclopedia\" name=\"Encyclopedia\" />\n";
@@ -587,109 +585,106 @@ namespace SARestWebService
                     //Definitions node
                     xmlOutputDoc = xmlOutputDoc + "<xs:complexType name =\"Definitions\">\n";
                     xmlOutputDoc = xmlOutputDoc + "<xs:sequence>\n";
-                    strMinorTypes = GetMinorTypeListForSpecifiedClass(sClientLoginName, sServerName, sEncyName, 3);
-                    if (strMinorTypes != null)
+                    arrMinorTypes = GetMinorTypeListForSpecifiedClass(sClientLoginName, sServerName, sEncyName, 3);
+                    if (arrMinorTypes != null)
                     {
-                        foreach (string strDefinition in strMinorTypes)
+                        foreach (string strDefinition in arrMinorTypes)
                         {
                             string minorTypeName = RestoreName(strDefinition);
-                            strTest1 = "";
+                            strTypeXSD = "";
                             string sDefSQL = "Select MetaItem From MetaData Where \"Class\" = 3 and \"Name\" = '" + EscapeSqlLiteral(minorTypeName) + "'";
-                            GetXSDForGivenEncyMinorType(ref strTest1, ref strTest3, 3, sDefSQL, sServerName, sClientLoginName, sEncyName, false, ref strMinorTypes1);
-                            if (strTest1 != "")
+                            GetXSDForGivenEncyMinorType(ref strTypeXSD, ref strRelatedXSD, 3, sDefSQL, sServerName, sClientLoginName, sEncyName, false, ref arrSymbolDiagramRelations);
+                            if (strTypeXSD != "")
                             {
                                 xmlOutputDoc = xmlOutputDoc + "<xs:element minOccurs=\"0\" type=\"Def_" + strDefinition + "\" maxOccurs=\"unbounded\" name=\"" + strDefinition + "\" >\n";
                                 xmlOutputDoc = AddAnnotation(xmlOutputDoc, minorTypeName);
                                 xmlOutputDoc = xmlOutputDoc + "</xs:element>\n";
-                                strOutput = strOutput + strTest1;
+                                strDefinitionTypes = strDefinitionTypes + strTypeXSD;
                             }
                         }
                     }
                     else
                     {
                         WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.Unauthorized;
-                        WebOperationContext.Current.OutgoingResponse.StatusDescription = strTest2;
+                        WebOperationContext.Current.OutgoingResponse.StatusDescription = "";
                         aMessage = Message.CreateMessage(MessageVersion.None, "*", WebOperationContext.Current.OutgoingResponse.StatusDescription);
                         return aMessage;
                     }
-                    strTest2 = "";
-                    xmlOutputDoc = xmlOutputDoc + "</xs:sequence>\n</xs:complexType>\n" + strOutput;
+                    xmlOutputDoc = xmlOutputDoc + "</xs:sequence>\n</xs:complexType>\n" + strDefinitionTypes;
                     // Diagrams node
-                    strMinorTypes1 = new ArrayList();
-                    strMinorTypes = GetMinorTypeListForSpecifiedClass(sClientLoginName, sServerName, sEncyName, 1);
+                    arrSymbolDiagramRelations = new ArrayList();
+                    arrMinorTypes = GetMinorTypeListForSpecifiedClass(sClientLoginName, sServerName, sEncyName, 1);
                     xmlOutputDoc = xmlOutputDoc + "<xs:complexType name =\"Diagrams\">\n";
                     xmlOutputDoc = xmlOutputDoc + "<xs:sequence>\n";
-                    if (strMinorTypes != null)
+                    if (arrMinorTypes != null)
                     {
-                        foreach (string strDiagram in strMinorTypes)
+                        foreach (string strDiagram in arrMinorTypes)
                         {
                             string minorTypeName = RestoreName(strDiagram);
-                            strTest1 = "";
-                            strTest3 = "";
+                            strTypeXSD = "";
+                            strRelatedXSD = "";
                             string sDiagramSQL = "Select MetaItem From MetaData Where \"Class\" = 1 and \"Name\" = '" + EscapeSqlLiteral(minorTypeName) + "'";
-                            GetXSDForGivenEncyMinorType(ref strTest1, ref strTest3, 1, sDiagramSQL, sServerName, sClientLoginName, sEncyName, false, ref strMinorTypes1);
-                            if (strTest1 != "")
+                            GetXSDForGivenEncyMinorType(ref strTypeXSD, ref strRelatedXSD, 1, sDiagramSQL, sServerName, sClientLoginName, sEncyName, false, ref arrSymbolDiagramRelations);
+                            if (strTypeXSD != "")
                             {    
                                 xmlOutputDoc = xmlOutputDoc + "<xs:element minOccurs=\"0\" type=\"Dia_" + strDiagram + "\" maxOccurs=\"unbounded\" name=\"" + strDiagram + "\" >\n";
                                 xmlOutputDoc = AddAnnotation(xmlOutputDoc, minorTypeName);
                                 xmlOutputDoc = xmlOutputDoc + "</xs:element>\n";
-                                strOutput1 = strOutput1 + strTest1;
-                                strOutputSymbol1 = strOutputSymbol1 + strTest3;
+                                strDiagramTypes = strDiagramTypes + strTypeXSD;
+                                strRelatedTypes = strRelatedTypes + strRelatedXSD;
                             }
                         }
                     }
-                    strTest2 = "";
-                    xmlOutputDoc = xmlOutputDoc + "</xs:sequence>\n</xs:complexType>\n" + strOutput1 + strOutputSymbol1;
+                    xmlOutputDoc = xmlOutputDoc + "</xs:sequence>\n</xs:complexType>\n" + strDiagramTypes + strRelatedTypes;
                    
                     // process to get relation (Symbol label diagram reference relation) list
 
-                    if (strMinorTypes1 != null)
+                    if (arrSymbolDiagramRelations != null)
                     {
-                        foreach (SymbolDiagramRelation newRel in strMinorTypes1)
+                        foreach (SymbolDiagramRelation newRel in arrSymbolDiagramRelations)
                         {
                             arrSymbolList = new ArrayList();
                             arrSymbolList.Add(newRel);
                             string minorTypeName = RestoreName(newRel.strSymbolType);
-                            strTest1 = "";
-                            strTest3 = "";
+                            strTypeXSD = "";
+                            strRelatedXSD = "";
                             string strEncyRSql = "Select MetaItem From MetaData Where \"Class\" = 2 and \"Type\" = '" + EscapeSqlLiteral(newRel.strSymbolTypeNumber) + "'";
-                            GetXSDForGivenEncyMinorType(ref strTest1, ref strTest3, 2, strEncyRSql, sServerName, sClientLoginName, sEncyName, false, ref arrSymbolList);
-                            if (strTest1 != "")
+                            GetXSDForGivenEncyMinorType(ref strTypeXSD, ref strRelatedXSD, 2, strEncyRSql, sServerName, sClientLoginName, sEncyName, false, ref arrSymbolList);
+                            if (strTypeXSD != "")
                             {
-                                strOutputSymbol = strOutputSymbol + strTest1;
-                                strOutputSymbol1 = strOutputSymbol1 + strTest3;
+                                strSymbolTypes = strSymbolTypes + strTypeXSD;
+                                strRelatedTypes = strRelatedTypes + strRelatedXSD;
                             }
                             arrSymbolList.Clear();
                             arrSymbolList = null;
                         }
                     }
                     // Symbols node
-                    if (strMinorTypes1 != null)
+                    if (arrSymbolDiagramRelations != null)
                     {
-                        strMinorTypes1.Clear();
+                        arrSymbolDiagramRelations.Clear();
                     }
-                    strMinorTypes1 = null;
-                    strTest2 = "";
-                    xmlOutputDoc = xmlOutputDoc + strOutputSymbol + strOutputSymbol1;
+                    arrSymbolDiagramRelations = null;
+                    xmlOutputDoc = xmlOutputDoc + strSymbolTypes + strRelatedTypes;
 
                     //Symbol reference relation for diagram node
 
-                    strTest1 = "";
-                    strTest3 = "";
-                    GetRelationXSDForDiagram(ref strTest1, ref strTest3, false);
-                    xmlOutputDoc = xmlOutputDoc + strTest1 + strTest3;
+                    strTypeXSD = "";
+                    strRelatedXSD = "";
+                    GetRelationXSDForDiagram(ref strTypeXSD, ref strRelatedXSD, false);
+                    xmlOutputDoc = xmlOutputDoc + strTypeXSD + strRelatedXSD;
 
                     //Symbol reference relation for symbol node
 
-                    strTest1 = "";
-                    strTest3 = "";
-                    GetRelationXSDForSymbol(ref strTest1,ref strTest3, false);
-                    xmlOutputDoc = xmlOutputDoc + strTest1 + strTest3;
+                    strTypeXSD = "";
+                    strRelatedXSD = "";
+                    GetRelationXSDForSymbol(ref strTypeXSD,ref strRelatedXSD, false);
+                    xmlOutputDoc = xmlOutputDoc + strTypeXSD + strRelatedXSD;
  
                     // close final schema string
                     xmlOutputDoc = xmlOutputDoc + "</xs:schema>\n";
 
-                    oFinalXSLT.InnerXml = xmlOutputDoc;
+                    oResultDoc.InnerXml = xmlOutputDoc;
                 }
                 else
                 {
@@ -703,13 +698,13 @@ namespace SARestWebService
             }
             catch (Exception )
             {
-                oFinalXSLT = null;
+                oResultDoc = null;
                
             }
 
-            if (oFinalXSLT != null && oFinalXSLT.DocumentElement != null && oFinalXSLT.DocumentElement.ChildNodes != null && oFinalXSLT.DocumentElement.ChildNodes.Count > 0)
+            if (oResultDoc != null && oResultDoc.DocumentElement != null && oResultDoc.DocumentElement.ChildNodes != null && oResultDoc.DocumentElement.ChildNodes.Count > 0)
             {
-                XmlNodeReader xnr = new XmlNodeReader(oFinalXSLT.DocumentElement);
+                XmlNodeReader xnr = new XmlNodeReader(oResultDoc.DocumentElement);
                 aMessage = Message.CreateMessage(MessageVersion.None, "*", xnr);
             }
             else
