@@ -27,43 +27,43 @@ namespace SARestWebService
 
 		private ArrayList GetMinorTypeListForSpecifiedClass(string sClientLoginName, string sServerName, string sEncyName, int nclassnumber)
 		{
-			DbConnection ISConnection = null;
-			DbCommand ISCommand = null;
-			DbDataReader ISReader = null;
+			DbConnection aConnection = null;
+			DbCommand aCommand = null;
+			DbDataReader aReader = null;
 
-			string sCommand;
+			string sConnection;
 			bool bWinsecurity = false;
 			string nameMetadata = "";
 			ArrayList minorTypeArrayList = null;
-			bool ency = false;
+			bool bValidEncy = false;
 			bool bEnterpriseEncy = false;
 			bool bValidSchema = false;
 
 			try
 			{
-				ency = IsValidEncylopedia(sServerName, sEncyName, sClientLoginName, ref bEnterpriseEncy, ref bValidSchema);
+				bValidEncy = IsValidEncylopedia(sServerName, sEncyName, sClientLoginName, ref bEnterpriseEncy, ref bValidSchema);
 
-				if (ency)
+				if (bValidEncy)
 				{
 					if (bValidSchema)//only goes to DB if the encyclopedia schema is valid
 					{
 						nameMetadata = GetNameMetadata(sClientLoginName, bEnterpriseEncy, nclassnumber);
-						sCommand = "";
-						SetupConnectionString(ref sCommand, sServerName, sClientLoginName, ref bWinsecurity);
-						ISConnection = new SqlConnection(sCommand);
-						ISConnection.Open();
-						ISConnection.ChangeDatabase(sEncyName);
+						sConnection = "";
+						SetupConnectionString(ref sConnection, sServerName, sClientLoginName, ref bWinsecurity);
+						aConnection = new SqlConnection(sConnection);
+						aConnection.Open();
+						aConnection.ChangeDatabase(sEncyName);
 
-						ISCommand = ISConnection.CreateCommand();
-						ISCommand.CommandText = nameMetadata;
-						ISReader = ISCommand.ExecuteReader();
+						aCommand = aConnection.CreateCommand();
+						aCommand.CommandText = nameMetadata;
+						aReader = aCommand.ExecuteReader();
 
-						if (ISReader.HasRows)
+						if (aReader.HasRows)
 						{
 							minorTypeArrayList = new ArrayList();
-							while (ISReader.Read())
+							while (aReader.Read())
 							{
-								string nametoAdd = ISReader.GetString(0);
+								string nametoAdd = aReader.GetString(0);
 								nametoAdd = CleanupName(nametoAdd);
 								if (!minorTypeArrayList.Contains(nametoAdd))
 								{
@@ -76,27 +76,27 @@ namespace SARestWebService
 							WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.Unauthorized;
 						}
 
-						ISReader.Close();
+						aReader.Close();
 					}
 				}
 
-				if (ISConnection != null)
+				if (aConnection != null)
 				{
-					ISConnection.Close();
+					aConnection.Close();
 				}
 
-				ISConnection = null;
+				aConnection = null;
 				return minorTypeArrayList;
 			}
 			catch (System.Exception)
 			{
-				if (ISReader != null)
+				if (aReader != null)
 				{
-					ISReader.Close();
+					aReader.Close();
 				}
-				if (ISConnection != null)
+				if (aConnection != null)
 				{
-					ISConnection.Close();
+					aConnection.Close();
 				}
 				WebOperationContext.Current.OutgoingResponse.StatusDescription = "Could not locate entry in sysdatabases for database '" + sEncyName + "'. No entry found with that name. Make sure that the name is entered correctly.";
 				return null;
@@ -142,14 +142,14 @@ namespace SARestWebService
 			string sRptXmlOut = string.Empty;
 			string[] fieldStringSplit;
 			string RequestedFields;
-			string GlobalType;
+			string InstancePath;
 			string minor_type;
 
-			XmlNode ProcessRequestInfo = null;
+			XmlNode ResultantNode = null;
 			Message resultMessage = null;
 
-			int GlobalStartIndex;
-			bool HasGlobal;
+			int OpenBracketIndex;
+			bool HasRelatedFields;
 
 			
 
@@ -167,11 +167,11 @@ namespace SARestWebService
 			if (sFields != null)
 			{
 				RequestedFields = string.Empty;
-				GlobalType = "";
+				InstancePath = "";
 
 				minor_type = GetMinorTypeForGivenDDID(sClientLoginName, sServerName, sEncyName, sworkspace, sTypeName, sURI, sDDID);
-				GlobalStartIndex = sFields.IndexOf('(');
-				HasGlobal = false;
+				OpenBracketIndex = sFields.IndexOf('(');
+				HasRelatedFields = false;
 
 				sXSLBasePath = sTypeName;
 				resultMessage = HandleEncyclopediaWorkspaceFields(sClientLoginName, sServerName, sEncyName, sworkspace, sFields);
@@ -180,32 +180,32 @@ namespace SARestWebService
 					return resultMessage;
 				}
 
-				if (GlobalStartIndex > 0)
+				if (OpenBracketIndex > 0)
 				{
-					GlobalType = sFields.Substring(0, GlobalStartIndex);
-					RequestedFields = sFields.Substring(GlobalStartIndex);
+					InstancePath = sFields.Substring(0, OpenBracketIndex);
+					RequestedFields = sFields.Substring(OpenBracketIndex);
 
-					HasGlobal = true;
+					HasRelatedFields = true;
 				}
 				else
 				{
-					GlobalType = sFields;
+					InstancePath = sFields;
 					RequestedFields = sFields;
-					HasGlobal = false;
+					HasRelatedFields = false;
 				}
 
-				if (GlobalType.EndsWith("/"))
+				if (InstancePath.EndsWith("/"))
 				{
-					GlobalType = GlobalType.Substring(0, GlobalType.Length - 1);
+					InstancePath = InstancePath.Substring(0, InstancePath.Length - 1);
 				}
 
 
-				if (!HasGlobal)
+				if (!HasRelatedFields)
 				{
 					fieldStringSplit = null;
 					int I = -1;
 
-					fieldStringSplit = GlobalType.Split('/');
+					fieldStringSplit = InstancePath.Split('/');
 					I = fieldStringSplit.Count<string>();
 
 					if (I > 3)
@@ -219,7 +219,7 @@ namespace SARestWebService
 					}
 				}
 
-				ProcessFields(sURI, classnumber, sClientLoginName, RequestedFields, ref xDoc, sServerName, sEncyName, sworkspace, minor_type, sXSLBasePath, ref ProcessRequestInfo);
+				ProcessFields(sURI, classnumber, sClientLoginName, RequestedFields, ref xDoc, sServerName, sEncyName, sworkspace, minor_type, sXSLBasePath, ref ResultantNode);
 			}
 
 		
@@ -429,9 +429,9 @@ namespace SARestWebService
 
 		private void GetMetadataXML(ref System.String sMetadata, System.String sServerName, System.String sClientLoginName, System.String sEncyName, System.String sSql)
 		{
-			DbConnection SACSConnection = null;
-			DbCommand SACSCommand;
-			DbDataReader SACSReader = null;
+			DbConnection aConnection = null;
+			DbCommand aCommand;
+			DbDataReader aReader = null;
 
 			string sConnection;
 			bool bWinsecurity = false;
@@ -440,37 +440,37 @@ namespace SARestWebService
 			{
 				sConnection = "";
 				SetupConnectionString(ref sConnection, sServerName, sClientLoginName, ref bWinsecurity);
-				SACSConnection = new SqlConnection(sConnection);
-				SACSConnection.Open();
-				SACSConnection.ChangeDatabase(sEncyName);
+				aConnection = new SqlConnection(sConnection);
+				aConnection.Open();
+				aConnection.ChangeDatabase(sEncyName);
 
 
-				SACSCommand = SACSConnection.CreateCommand();
-				SACSCommand.CommandText = sSql;
-				SACSReader = SACSCommand.ExecuteReader();
+				aCommand = aConnection.CreateCommand();
+				aCommand.CommandText = sSql;
+				aReader = aCommand.ExecuteReader();
 
-				if (SACSReader.HasRows)
+				if (aReader.HasRows)
 				{
-					while (SACSReader.Read())
+					while (aReader.Read())
 					{
-						sMetadata = SACSReader.GetString(0);
+						sMetadata = aReader.GetString(0);
 					}
 				}
 			}
 			catch (System.Exception) {}
 			finally
 			{
-				if (SACSReader != null)
+				if (aReader != null)
 				{
-					SACSReader.Close();
+					aReader.Close();
 				}
-				SACSReader = null;
+				aReader = null;
 
-				if (SACSConnection != null)
+				if (aConnection != null)
 				{
-					SACSConnection.Close();
+					aConnection.Close();
 				}
-				SACSConnection = null;
+				aConnection = null;
 			}
 		}
 		#endregion
