@@ -267,17 +267,17 @@ namespace SARestWebService
         /// </summary>
         private void GetAllSymbolRelation(string sURI, string sClientLoginName, string sServerName, string sEncyName, string sWorkspace, XmlDocument xDoc, string sDgmMinorType, string sSymMinorType)
         {
-            XmlNodeList diagramList = null;
+            XmlNodeList symbolList = null;
             ArrayList arr = null;
             string xPath="//Encyclopedia/Diagrams/" + sDgmMinorType + "/Symbols/" + sSymMinorType;
-            diagramList = xDoc.SelectNodes(xPath);
+            symbolList = xDoc.SelectNodes(xPath);
             arr = GetSection("Relations/Symbol");
-            for (int i = 0; i < diagramList.Count; i++)
+            for (int i = 0; i < symbolList.Count; i++)
             {
-                XmlNode cNode = diagramList[i];
+                XmlNode symbolNode = symbolList[i];
                 foreach (RelationConfig item in arr)
                 {
-                    GetRelationXMLForGivenSymbolNode(sClientLoginName, sServerName, sEncyName, sWorkspace, 2, sSymMinorType, sURI, ref cNode, item);
+                    GetRelationXMLForGivenSymbolNode(sClientLoginName, sServerName, sEncyName, sWorkspace, 2, sSymMinorType, sURI, ref symbolNode, item);
                 } //end of foreach
             }//End of for
         }
@@ -482,14 +482,14 @@ namespace SARestWebService
         /// Symbol counterpart of the diagram method: the hits go under a Symbol_Relations container
         /// on the symbol node.
         /// </summary>
-        private void GetRelationXMLForGivenSymbolNode(string authname, string sServer, string sEncyName, string sWorkspace, int classtype, string sMinortype, string sURI, ref XmlNode aDiagramNode, RelationConfig item)
+        private void GetRelationXMLForGivenSymbolNode(string authname, string sServer, string sEncyName, string sWorkspace, int classtype, string sMinortype, string sURI, ref XmlNode aSymbolNode, RelationConfig item)
         {
             string sIdentity = "";
             string sQuery = "";
             string sHrefSearchPath;
             string sRelationname = CleanupName(item.RelationName);
 
-            if (aDiagramNode != null && item.TargetClass != "")
+            if (aSymbolNode != null && item.TargetClass != "")
             {
                 string sResult = "";
                 string sRef;
@@ -497,7 +497,7 @@ namespace SARestWebService
                 // An empty minor type is passed, so for symbol targets the search path matches
                 // Symbols under any diagram type in the result.
                 sHrefSearchPath = GetNodeSearchPath(item.TargetClass,"");
-                sIdentity = aDiagramNode.SelectSingleNode("Identity").InnerXml;
+                sIdentity = aSymbolNode.SelectSingleNode("Identity").InnerXml;
                 sQuery = "TABULAR 1 { WHERE Class = " + classtype + "" +
                     " WHERE \"Identity\" = " + sIdentity + "" +
                     " JOIN WHERE \"RELATION NUMBER\" = \"" + item.RelationNumber + "\"" +
@@ -513,11 +513,11 @@ namespace SARestWebService
                     selectNode = xResDoc.SelectSingleNode(sHrefSearchPath);
 
 
-                    rNode = aDiagramNode.SelectSingleNode("Symbol_Relations"); 
+                    rNode = aSymbolNode.SelectSingleNode("Symbol_Relations"); 
                     if (rNode == null)
                     {
-                        rNode = aDiagramNode.OwnerDocument.CreateElement("Symbol_Relations");
-                        aDiagramNode.AppendChild(rNode);
+                        rNode = aSymbolNode.OwnerDocument.CreateElement("Symbol_Relations");
+                        aSymbolNode.AppendChild(rNode);
                     }
 
                     foreach (XmlNode selectItem in selectNode.ChildNodes)
@@ -527,7 +527,7 @@ namespace SARestWebService
                         sRef = string.Empty;
                         sTarIdentity = selectItem.SelectSingleNode("Identity").InnerXml;
                         sRef=GethrefForGivenClassIdentity(authname,sServer,sEncyName,sWorkspace, sURI,item.TargetClass, sTarIdentity, selectItem.Name, sURI);
-                        newNode = aDiagramNode.OwnerDocument.CreateElement(sRelationname);
+                        newNode = aSymbolNode.OwnerDocument.CreateElement(sRelationname);
                         AddRelationNode(sRef,selectItem, newNode, item.TargetClass);
                         rNode.AppendChild(newNode);
                     }
@@ -587,7 +587,6 @@ namespace SARestWebService
         /// </summary>
         private string GetWorkspaceTree(string authname,string sServer, string sEncyName)
         {
-            ArrayList sLogins = new ArrayList();
             string sConnectStr="";
             string sQuery="";
             System.Data.Common.DbConnection sqlCon = null;

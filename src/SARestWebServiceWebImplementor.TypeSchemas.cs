@@ -31,7 +31,7 @@ namespace SARestWebService
             string sMinorRptOut;
             string sEx = "";
             System.Collections.ArrayList symboldiagram_relArray = null;
-            string TrunLabelName;
+            string sTypePrefix;
 
 
             try
@@ -145,7 +145,6 @@ namespace SARestWebService
                                     string sSqlForGetSymbol = "";
                                     sSubRptOut = "";
                                     sSubRptOut1 = "";
-                                    XmlDocument xxDoc = new XmlDocument();
 
                                     // Single quotes are doubled so the value stays inside the SQL
                                     // string literal.
@@ -252,7 +251,7 @@ namespace SARestWebService
                                         // The prefix comes from the referenced major type name. An
                                         // unrecognised major type gives an empty prefix, so the
                                         // type attribute is the bare cleaned name.
-                                        TrunLabelName = GetPrefixForGivenClassName(sMinorRptOut);
+                                        sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
                                         sMinorRptOut = rNode.Attributes.GetNamedItem("OfMinorTypeName").Value;
                                         sRptOut = sRptOut + "<xs:element minOccurs=\"1\" maxOccurs=\"1\" name=\"" + sTypeName + "\">\n";
                                         sRptOut = AddAnnotation(sRptOut, sType);
@@ -262,7 +261,7 @@ namespace SARestWebService
                                         sType = sMinorRptOut;
                                         sMinorRptOut = CleanupName(sMinorRptOut);
                                         sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\""
-                                                                + TrunLabelName + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                                + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
                                                                 + "\" >\n";
                                         sRptOut = AddAnnotation(sRptOut, sType);
                                         // An empty minor type name skips the definition lookup,
@@ -292,7 +291,7 @@ namespace SARestWebService
                                     break;
                                 case 10: //Object Reference
                                     sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
-                                    TrunLabelName = GetPrefixForGivenClassName(sMinorRptOut);
+                                    sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
                                     sMinorRptOut = rNode.Attributes.GetNamedItem("OfMinorTypeName").Value;
                                     sRptOut = sRptOut + "<xs:element minOccurs=\"1\" maxOccurs=\"1\" name=\"" + sTypeName + "\">\n";
                                     sRptOut = AddAnnotation(sRptOut, sType);
@@ -302,7 +301,7 @@ namespace SARestWebService
                                     sType = sMinorRptOut;
                                     sMinorRptOut = CleanupName(sMinorRptOut);
                                     sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"1\" type=\""
-                                                            + TrunLabelName + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                            + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
                                                             + "\" >\n";
                                     sRptOut = AddAnnotation(sRptOut, sType);
                                     if (sMinorRptOut.Length > 0)
@@ -331,7 +330,7 @@ namespace SARestWebService
                                     {
                                         XmlNodeList GroupChildNodeList = null;
                                         sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
-                                        TrunLabelName = GetPrefixForGivenClassName(sMinorRptOut);
+                                        sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
                                         // Each RefTypes child is one allowed target type. Case 14
                                         // allows many of each target, and case 15 allows one of
                                         // each. No RefTypes children gives an empty sequence.
@@ -347,7 +346,7 @@ namespace SARestWebService
                                             sType = sMinorRptOut;
                                             sMinorRptOut = CleanupName(sMinorRptOut);
                                             sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\""
-                                                                    + TrunLabelName + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                                    + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
                                                                     + "\">\n";
                                             sRptOut = AddAnnotation(sRptOut, sType);
                                             if (sMinorRptOut.Length > 0)
@@ -376,7 +375,7 @@ namespace SARestWebService
                                     {
                                         XmlNodeList GroupChildNodeList = null;
                                         sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
-                                        TrunLabelName = GetPrefixForGivenClassName(sMinorRptOut);
+                                        sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
                                         GroupChildNodeList = rNode.SelectNodes("RefTypes");
                                         sRptOut = sRptOut + "<xs:element minOccurs=\"1\" maxOccurs=\"1\" name=\"" + sTypeName + "\">\n";
                                         sRptOut = AddAnnotation(sRptOut, sType);
@@ -389,7 +388,7 @@ namespace SARestWebService
                                             sType = sMinorRptOut;
                                             sMinorRptOut = CleanupName(sMinorRptOut);
                                             sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"1\" type=\""
-                                                                    + TrunLabelName + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                                    + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
                                                                     + "\" >\n";
                                             sRptOut = AddAnnotation(sRptOut, sType);
                                             if (sMinorRptOut.Length > 0)
@@ -522,7 +521,7 @@ namespace SARestWebService
             {
                 sRptOut = sRptOut + "<xs:complexType name=\"Diagram_Relations\" >\n";
                 sRptOut = sRptOut + "<xs:sequence>\n";
-                string sRelName, sRelationXSD, sVirtualSymbol;
+                string sRelName, sRelationXSD, sRelationType;
 
                 // Every entry in the section is expected to be a RelationConfig, because the
                 // foreach casts each one.
@@ -540,13 +539,13 @@ namespace SARestWebService
                     }
                     else
                     {
-                        sVirtualSymbol = "Dia_" + CleanupName(relationConfig.RelationName);
-                        sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\"" + sVirtualSymbol + "\" name=\"" + sRelName + "\" >\n";
+                        sRelationType = "Dia_" + CleanupName(relationConfig.RelationName);
+                        sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\"" + sRelationType + "\" name=\"" + sRelName + "\" >\n";
                        
                         sRptOut = AddAnnotation(sRptOut, relationConfig.RelationName);
                         sRptOut = sRptOut + "</xs:element>\n";
 
-                        AddRelationXSD(sVirtualSymbol, ref sDiagramRelation);
+                        AddRelationXSD(sRelationType, ref sDiagramRelation);
                     }
 
                 }
@@ -571,7 +570,7 @@ namespace SARestWebService
             {
                 sRptOut = sRptOut + "<xs:complexType name=\"Symbol_Relations\" >\n";
                 sRptOut = sRptOut + "<xs:sequence>\n";
-                string sRelName, sRelationXSD, sVirtualSymbol;
+                string sRelName, sRelationXSD, sRelationType;
 
                 foreach (RelationConfig relationConfig in symbolRelationSections)
                 {  
@@ -588,12 +587,12 @@ namespace SARestWebService
                     }
                     else
                     {
-                        sVirtualSymbol = "Sym_" + CleanupName(relationConfig.RelationName);
-                        sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\"" + sVirtualSymbol + "\" name=\"" + sRelName + "\" >\n";
+                        sRelationType = "Sym_" + CleanupName(relationConfig.RelationName);
+                        sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\"" + sRelationType + "\" name=\"" + sRelName + "\" >\n";
                         sRptOut = AddAnnotation(sRptOut, relationConfig.RelationName);
                         sRptOut = sRptOut + "</xs:element>\n";
 
-                        AddRelationXSD(sVirtualSymbol, ref sSymbolRelation);
+                        AddRelationXSD(sRelationType, ref sSymbolRelation);
                     }
 
                 }
@@ -616,7 +615,7 @@ namespace SARestWebService
             if (relprop != null)
             {
                 string sSqlForGetDefinition;
-                string sRelationPropDef, sVirtualSymbol;
+                string sRelationPropDef, sDefinitionType;
                 string sDefinition;
                 string sName, sOfMinorTypeName;
                 string sRelationID, sRelationXSD;
@@ -674,8 +673,8 @@ namespace SARestWebService
                     sSymbolDefn = sSymbolDefn + "<xs:sequence>\n";
                     if (relprop.Value != "")
                     {
-                        sVirtualSymbol = CleanupName(relprop.Value);
-                        sSymbolDefn = sSymbolDefn + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\"Def_" + sVirtualSymbol + "\" name=\"" + sVirtualSymbol + "\" >\n";
+                        sDefinitionType = CleanupName(relprop.Value);
+                        sSymbolDefn = sSymbolDefn + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\"Def_" + sDefinitionType + "\" name=\"" + sDefinitionType + "\" >\n";
 
                         sSymbolDefn = AddAnnotation(sSymbolDefn, relprop.Value);
                         sSymbolDefn = sSymbolDefn + "</xs:element>\n";
