@@ -273,7 +273,7 @@ namespace SARestWebService
                         {
                             string sRelatedFields = string.Empty;
                             string sRelatedInstancesPath = "";
-                            XmlNode xdSADDXMlNode = null;
+                            XmlNode xnResultantNode = null;
                             Message mFieldsMessage = null;
                             int iOpenBracket = sFields.IndexOf('(');
                             bool bIsShowRelativeFields = false;
@@ -327,7 +327,7 @@ namespace SARestWebService
                             }
 
                             ProcessFields(sBaseAddress, 3, sUserName, sRelatedFields, ref xdRestXmlDocument,
-                            sServerName, sEncyName, sWorkSpace, sTypeName, sRelatedInstances, ref xdSADDXMlNode);
+                            sServerName, sEncyName, sWorkSpace, sTypeName, sRelatedInstances, ref xnResultantNode);
                         }
                     }
                 }
@@ -422,29 +422,29 @@ namespace SARestWebService
 
                     if ((sData != null) && (sData.Length > 0))
                     {
-                        string sDeleteSAObjPath = "//Encyclopedia/Diagrams/" + sTypeName + "/Symbols";
-                        string sDeleteSAObjListPath = "//Encyclopedia/Diagrams/" + sTypeName;
+                        string sSymbolsPath = "//Encyclopedia/Diagrams/" + sTypeName + "/Symbols";
+                        string sDiagramPath = "//Encyclopedia/Diagrams/" + sTypeName;
 
-                        XmlNodeList xdSDDList = null;
+                        XmlNodeList xnDiagramList = null;
                         //Create bare bones xml
-                        XmlDocument xdSADDList = new XmlDocument();
+                        XmlDocument xdDiagramList = new XmlDocument();
 
-                        xdSADDList.LoadXml(sData);
+                        xdDiagramList.LoadXml(sData);
 
-                        xdSDDList = xdSADDList.SelectNodes(sDeleteSAObjListPath);
+                        xnDiagramList = xdDiagramList.SelectNodes(sDiagramPath);
 
-                        for (int i = 0; i < xdSDDList.Count; i++)
+                        for (int i = 0; i < xnDiagramList.Count; i++)
                         {
-                            XmlNode xdDiagramNode = xdSDDList[i];
-                            XmlNode xdSALINode = null;
-                            xdSALINode = xdDiagramNode.SelectSingleNode("Identity");
+                            XmlNode xnDiagramNode = xnDiagramList[i];
+                            XmlNode xnIdentityNode = null;
+                            xnIdentityNode = xnDiagramNode.SelectSingleNode("Identity");
 
-                            CreateDiagramImageAttr(sBaseAddress, ref xdDiagramNode);
+                            CreateDiagramImageAttr(sBaseAddress, ref xnDiagramNode);
 
-                            if (xdSALINode != null)
+                            if (xnIdentityNode != null)
                             {
                                 string sDiaDDId = "";
-                                sDiaDDId = xdDiagramNode.SelectSingleNode("Identity").InnerText;
+                                sDiaDDId = xnDiagramNode.SelectSingleNode("Identity").InnerText;
 
                                 //Run Libnet Report To Get symbols for given Diagram
                                 string sSymbolsData = "";
@@ -453,25 +453,25 @@ namespace SARestWebService
 
                                 if ((sSymbolsData != null) && (sSymbolsData.Length > 0))
                                 {
-                                    XmlNode xdSymbIdNode = null;
+                                    XmlNode xnSymbolsNode = null;
                                     //Create bare bones xml
-                                    XmlDocument xdSymbDDList = new XmlDocument();
+                                    XmlDocument xdSymbolList = new XmlDocument();
 
-                                    xdSymbDDList.LoadXml(sSymbolsData);
+                                    xdSymbolList.LoadXml(sSymbolsData);
 
-                                    xdSymbIdNode = xdSymbDDList.SelectSingleNode(sDeleteSAObjPath);
+                                    xnSymbolsNode = xdSymbolList.SelectSingleNode(sSymbolsPath);
 
-                                    if (xdSymbIdNode != null)
+                                    if (xnSymbolsNode != null)
                                     {
-                                        CreateSymbolhrefNode(sURI, sDiaDDId, ref xdSymbIdNode);
+                                        CreateSymbolhrefNode(sURI, sDiaDDId, ref xnSymbolsNode);
 
-                                        xdDiagramNode.AppendChild(xdDiagramNode.OwnerDocument.ImportNode(xdSymbIdNode, true));
+                                        xnDiagramNode.AppendChild(xnDiagramNode.OwnerDocument.ImportNode(xnSymbolsNode, true));
                                     }
                                 }
                             }
                         }
 
-                        sData = xdSADDList.InnerXml;
+                        sData = xdDiagramList.InnerXml;
                         xdRestXmlDocument.InnerXml = sData;
                     }
 
@@ -487,7 +487,7 @@ namespace SARestWebService
                             string sRootInstance = "";
                             string sSymbolNode = "";
                             string[] seperateRootInstances = null;
-                            XmlNode xdSADDXMlNode = null;
+                            XmlNode xnResultantNode = null;
                             XmlNode xdSymbolNode = null;
                             Message mFieldsMessage = null;
                             int iOpenBracket;
@@ -567,7 +567,7 @@ namespace SARestWebService
                             xdRestXmlDocument.InnerXml = sData;
 
                             ProcessFields(sBaseAddress,(int)LibNetCS.SAOBJ.iOBJECT_DIAGRAM, sUserName, sRelatedFields, ref xdRestXmlDocument,
-                            sServerName, sEncyName, sWorkSpace, sTypeName, sRelatedInstances, ref xdSADDXMlNode);
+                            sServerName, sEncyName, sWorkSpace, sTypeName, sRelatedInstances, ref xnResultantNode);
 
                         }
                     }
@@ -754,7 +754,7 @@ namespace SARestWebService
 
                     if (xdRestXmlDocument.InnerXml.Length > 0)
                     {
-                        XmlDocument xdDDObjWithSymbolXmlDoc = new XmlDocument();
+                        XmlDocument xdSymbolList = new XmlDocument();
 
                         //Run Libnet Report To Get symbols for given Diagram
                        
@@ -770,8 +770,8 @@ namespace SARestWebService
                             xnSymbolNode = null;
 
                             //Create Diagrams Library
-                            xdDDObjWithSymbolXmlDoc.LoadXml(sData);
-                            xnSymbolNode = xdDDObjWithSymbolXmlDoc.SelectSingleNode(sPathWithSymbol);
+                            xdSymbolList.LoadXml(sData);
+                            xnSymbolNode = xdSymbolList.SelectSingleNode(sPathWithSymbol);
 
                             //the diagram may be stored under a different minor type, so look it up by its ddid
                             if (xnDiagramNode == null)

@@ -156,15 +156,15 @@ namespace SARestWebService
 								string[] components = field.strSearchPath.Split('/');
 								if (components.Count() > 1)
 								{
-									string y = "//" + field.strSearchPath;
+									string sComplexXPath = "//" + field.strSearchPath;
 									XmlNodeList relations = childXml.SelectNodes(components[1]);
 									if (relations.Count > 0)
 									{
-										XmlNodeList yList = null;
-										yList = xDoc.SelectNodes(y);
-										for (int i = 0; i < yList.Count; i++)
+										XmlNodeList complexNodes = null;
+										complexNodes = xDoc.SelectNodes(sComplexXPath);
+										for (int i = 0; i < complexNodes.Count; i++)
 										{
-											XmlNode aNode2 = yList[i];
+											XmlNode aNode2 = complexNodes[i];
 											bfldRequested = true;
 											XmlAttribute identityAttr = null;
 											XmlAttribute classAttr = null;
@@ -276,15 +276,15 @@ namespace SARestWebService
 						classAttr = (XmlAttribute)aNode.SelectSingleNode("@Class");
 						if (identityAttr != null)
 						{
-							string X = "";
+							string sSubPath = "";
 							string[] components = sXSLBasePath.Split('/');
 							for (int pathElement = 2; pathElement < components.Count(); pathElement++)
 							{
-								X = X + components[pathElement] + "/";
+								sSubPath = sSubPath + components[pathElement] + "/";
 							}
-							if (X.Length > 0)
+							if (sSubPath.Length > 0)
 							{
-								X = X.Substring(0, X.Length - 1);
+								sSubPath = sSubPath.Substring(0, sSubPath.Length - 1);
 							}
 							else
 							{
@@ -303,7 +303,7 @@ namespace SARestWebService
 								{
 									childClass = int.Parse(classAttr.Value);
 								}
-								ProcessFields(URI, childClass, sClientLoginName, sFieldsRequested, ref childDoc, sServerName, sEncyName, sWorkspace, sXpath, X, ref aNode);
+								ProcessFields(URI, childClass, sClientLoginName, sFieldsRequested, ref childDoc, sServerName, sEncyName, sWorkspace, sXpath, sSubPath, ref aNode);
 								if (aResultantNode != null)
 								{
 									if (aNode.ParentNode != null)
@@ -318,15 +318,15 @@ namespace SARestWebService
 				}
 				if (xNodeList.Count == 0)
 				{
-					string X = "";
+					string sSubPath = "";
 					string[] components = sXSLBasePath.Split('/');
 					for (int pathElement = 2; pathElement < components.Count(); pathElement++)
 					{
-						X = X + components[pathElement] + "/";
+						sSubPath = sSubPath + components[pathElement] + "/";
 					}
-					if (X.Length > 0)
+					if (sSubPath.Length > 0)
 					{
-						X = X.Substring(0, X.Length - 1);
+						sSubPath = sSubPath.Substring(0, sSubPath.Length - 1);
 					}
 					else
 					{
@@ -349,7 +349,7 @@ namespace SARestWebService
 							{
 								XmlAttribute classAttr = null;
 								node = xTempNodeList[counter];
-								string strSearchPath = xPathPrefix + X;
+								string strSearchPath = xPathPrefix + sSubPath;
 								key = node.Attributes.GetNamedItem("DDID").Value;
 								classAttr = (XmlAttribute)node.Attributes.GetNamedItem("Class");
 								string sResult = string.Empty;
@@ -364,7 +364,7 @@ namespace SARestWebService
 									{
 										childClass = int.Parse(classAttr.Value);
 									}
-									ProcessFields(URI, childClass, sClientLoginName, sFieldsRequested, ref xDoc, sServerName, sEncyName, sWorkspace, sXpath, X, ref node);
+									ProcessFields(URI, childClass, sClientLoginName, sFieldsRequested, ref xDoc, sServerName, sEncyName, sWorkspace, sXpath, sSubPath, ref node);
 								}
 							}
 						}
@@ -590,7 +590,7 @@ namespace SARestWebService
 				XmlElement encyElement = xDoc.CreateElement("Encyclopedia");
 				encyElement.SetAttribute("name", sEncyName);
 				xDoc.AppendChild(encyElement);
-				System.Xml.XmlNodeReader nodeReader = new System.Xml.XmlNodeReader((XmlNode)xDoc.DocumentElement);
+				System.Xml.XmlNodeReader nodeReader = new System.Xml.XmlNodeReader(xDoc.DocumentElement);
 				retVal = Message.CreateMessage(MessageVersion.None, "*",
 				nodeReader);
 				return retVal;
@@ -622,7 +622,7 @@ namespace SARestWebService
 					xDoc.InnerXml = encyNode.OuterXml;
 					nHash.Clear();
 					nHash = null;
-					System.Xml.XmlNodeReader nodeReader = new System.Xml.XmlNodeReader((XmlNode)xDoc.DocumentElement);
+					System.Xml.XmlNodeReader nodeReader = new System.Xml.XmlNodeReader(xDoc.DocumentElement);
 					retVal = Message.CreateMessage(MessageVersion.None, "*",
 					nodeReader);
 					return retVal;
@@ -643,7 +643,7 @@ namespace SARestWebService
 			int nFld1Pos = -1, nFld2Pos = -1;
 			bool bOptimize = false;
 			string[] fldStrings = null;
-			int sClassId = 0;
+			int nClassId = 0;
 			string strMinorDiagramAttrName = "";
 			string strMinorDiagramAttr = "";
 			string strMinorSymbolAttrName = "";
@@ -745,7 +745,7 @@ namespace SARestWebService
 
 			if (strMinorTypeName == "Diagrams")
 			{
-				sClassId = 1;
+				nClassId = 1;
 				if (strMinorDiagramAttrName != "")
 				{
 					nFld1Pos = sTypeName.IndexOf(strMinorDiagramAttrName, 0);
@@ -755,7 +755,7 @@ namespace SARestWebService
 			}
 			else if (strMinorTypeName == "Definitions")
 			{
-				sClassId = 3;
+				nClassId = 3;
 				if (strMinorDiagramAttrName != "")
 				{
 					nFld1Pos = sTypeName.IndexOf(strMinorDiagramAttrName, 0);
@@ -764,7 +764,7 @@ namespace SARestWebService
 			}
 			else
 			{
-				sClassId = -1;
+				nClassId = -1;
 				strMinorDiagramAttrName = "";
 				sSearchPath = "";
 				sSubTypeFields = "";
@@ -794,7 +794,7 @@ namespace SARestWebService
 					}
 				}
 			}
-			if (sClassId == 1 || sClassId==2 || sClassId == 3)
+			if (nClassId == 1 || nClassId==2 || nClassId == 3)
 			{
 				// classId 1 is a diagram
 				if (MinorTypeList.Count == 0)
@@ -802,11 +802,11 @@ namespace SARestWebService
 					strMinorDiagramAttr = RestoreName(strMinorDiagramAttrName);
 					if (bOptimize)
 					{
-						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + " Where \"Type\" = \"" + CheckReportLiteral(strMinorDiagramAttr) + "\" IGNORECASE }";
+						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + nClassId + " Where \"Type\" = \"" + CheckReportLiteral(strMinorDiagramAttr) + "\" IGNORECASE }";
 					}
 					else
 					{
-						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + "}";
+						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + nClassId + "}";
 					}
 					RunLibnetReport(ref sResult, sstatement, sClientLoginName, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sURI );
 					if (sResult != null && sResult.Length > 0)
@@ -819,10 +819,10 @@ namespace SARestWebService
 					// multiple types given, query those individually
 					for (int minorTypeIndex = 0; minorTypeIndex < MinorTypeList.Count; minorTypeIndex++)
 					{
-						MultipleDefinition minority = (MultipleDefinition)MinorTypeList[minorTypeIndex];
-						strMinorDiagramAttrName = minority.strMinorTypeName;
+						MultipleDefinition minorType = (MultipleDefinition)MinorTypeList[minorTypeIndex];
+						strMinorDiagramAttrName = minorType.strMinorTypeName;
 						strMinorDiagramAttr = RestoreName(strMinorDiagramAttrName);
-						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + sClassId + " Where \"Type\" = \"" + CheckReportLiteral(strMinorDiagramAttr) + "\" IGNORECASE }";
+						sstatement = "TABULAR 1 { Select SAAllProps Where \"Class Number\" =" + nClassId + " Where \"Type\" = \"" + CheckReportLiteral(strMinorDiagramAttr) + "\" IGNORECASE }";
 						RunLibnetReport(ref sResult, sstatement, sClientLoginName, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sURI);
 						if (sResult != null && sResult.Length > 0 && xDoc.InnerXml.Length == 0)
 						{
@@ -854,14 +854,14 @@ namespace SARestWebService
 			}
 			if (strSubType == strTempSymbolLabel || sSubTypeFields.Contains("Symbols"))
 			{
-				if (sClassId == 1 && sResult.Length > 0)
+				if (nClassId == 1 && sResult.Length > 0)
 				{
 					string sXpath = "";
 					sXpath = "//Diagrams/" + strMinorDiagramAttrName;
 					XmlNode aNode = xDoc.FirstChild;
-					XmlNodeList xtestList = aNode.SelectNodes(sXpath);
+					XmlNodeList diagramNodes = aNode.SelectNodes(sXpath);
 					strMinorDiagramAttr = RestoreName(strMinorDiagramAttrName);
-					foreach (XmlNode mainNode in xtestList)
+					foreach (XmlNode mainNode in diagramNodes)
 					{
 						XmlNode sym;
 						string key = "";
@@ -892,9 +892,9 @@ namespace SARestWebService
 					}
 				}
 			}
-			if(sClassId==1 && sResult.Length > 0)
+			if(nClassId==1 && sResult.Length > 0)
 			{
-				HandleDiagramFieldRelation(sURI, sClientLoginName, sServerName, sEncyName, sWorkspace, xDoc, sSubTypeFields, strSubType, strMinorDiagramAttrName,sClassId,strMinorSymbolAttrName );
+				HandleDiagramFieldRelation(sURI, sClientLoginName, sServerName, sEncyName, sWorkspace, xDoc, sSubTypeFields, strSubType, strMinorDiagramAttrName,nClassId,strMinorSymbolAttrName );
 				if (strMinorSymbolAttrName != "")
 				{
 					strMinorDiagramAttrName = strMinorSymbolAttrName;
@@ -912,23 +912,23 @@ namespace SARestWebService
 				XmlNode resultantNode =null;
 				if (MinorTypeList.Count == 0)
 				{
-					ProcessFields(sURI, sClassId, sClientLoginName, sSubTypeFields, ref xDoc, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sSearchPath, ref resultantNode);
+					ProcessFields(sURI, nClassId, sClientLoginName, sSubTypeFields, ref xDoc, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sSearchPath, ref resultantNode);
 				}
 				else
 				{
 					for (int minorTypeIndex = 0; minorTypeIndex < MinorTypeList.Count; minorTypeIndex++)
 					{
-						MultipleDefinition minority = (MultipleDefinition)MinorTypeList[minorTypeIndex];
-						strMinorDiagramAttrName = minority.strMinorTypeName;
-						sSearchPath = minority.strSearchpath;
-						sSubTypeFields = minority.strFieldRequested;
-						ProcessFields(sURI, sClassId, sClientLoginName, sSubTypeFields, ref xDoc, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sSearchPath, ref resultantNode);
+						MultipleDefinition minorType = (MultipleDefinition)MinorTypeList[minorTypeIndex];
+						strMinorDiagramAttrName = minorType.strMinorTypeName;
+						sSearchPath = minorType.strSearchpath;
+						sSubTypeFields = minorType.strFieldRequested;
+						ProcessFields(sURI, nClassId, sClientLoginName, sSubTypeFields, ref xDoc, sServerName, sEncyName, sWorkspace, strMinorDiagramAttrName, sSearchPath, ref resultantNode);
 					}
 				}
 			}
 			if (xDoc!=null && xDoc.DocumentElement!=null && xDoc.DocumentElement.ChildNodes!=null && xDoc.DocumentElement.ChildNodes.Count >0)
 			{
-				System.Xml.XmlNodeReader nodeReader = new System.Xml.XmlNodeReader((XmlNode)xDoc.DocumentElement);
+				System.Xml.XmlNodeReader nodeReader = new System.Xml.XmlNodeReader(xDoc.DocumentElement);
 				retVal = Message.CreateMessage(MessageVersion.None, "*",
 				nodeReader);
 				return retVal;

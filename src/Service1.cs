@@ -84,7 +84,7 @@ namespace SARestWebService
 				wsHost = new WebServiceHost(typeof(SARestWebServiceWebImplementor), new Uri[] { });
 				// The full address is passed here because the host was created with no base
 				// addresses.
-				wsHost.AddServiceEndpoint(typeof(SARestWebServiceWebImplementor), (System.ServiceModel.Channels.Binding)wsBinding, strSAUri);
+				wsHost.AddServiceEndpoint(typeof(SARestWebServiceWebImplementor), wsBinding, strSAUri);
 				wsHost.Description.Endpoints[0].Behaviors.Add(new BasicSignInBehavior());
 				wsHost.Open();
 
