@@ -46,7 +46,7 @@ namespace SARestWebService
             string sSQL = "Select MetaItem From MetaData Where \"Class\" = 2 and \"Name\" = @Name";
             // The prefix is returned even if the query fails or finds no rows. In that case
             // SymbolDgmColl is left unchanged and annotatedvalue keeps its incoming value.
-            string OutPut = "Sym_";
+            string sComplexName = "Sym_";
 
             try
             {
@@ -83,7 +83,7 @@ namespace SARestWebService
                     SymbolDiagramRelation SymDgmRel;
                     if (nRowCount > 1)
                     {
-                        OutPut += Encodesymboltype + "_" + symboltypenumber + "_" + EncodeDiagramType;
+                        sComplexName += Encodesymboltype + "_" + symboltypenumber + "_" + EncodeDiagramType;
                         // The annotation is changed only in the ambiguous case. It then names the
                         // diagram type, so that duplicate symbol names can be told apart in the
                         // schema.
@@ -91,17 +91,17 @@ namespace SARestWebService
                     }
                     else
                     {
-                        OutPut += Encodesymboltype;
+                        sComplexName += Encodesymboltype;
                     }
                     // A relation is added only once per symbol type, number and complex name.
                     // Repeated calls for the same symbol therefore do not grow the collection.
-                    bSymTypeFound = FindSymbolTypeInSymbolDiagramColl(Encodesymboltype, symboltypenumber, OutPut, SymbolDgmColl);
+                    bSymTypeFound = FindSymbolTypeInSymbolDiagramColl(Encodesymboltype, symboltypenumber, sComplexName, SymbolDgmColl);
                     if (!bSymTypeFound)
                     {
                         SymDgmRel = new SymbolDiagramRelation();
                         SymDgmRel.strSymbolType = Encodesymboltype;
                         SymDgmRel.strAssDiagramType = EncodeDiagramType;
-                        SymDgmRel.strSymComplexType = OutPut;
+                        SymDgmRel.strSymComplexType = sComplexName;
                         SymDgmRel.strSymbolTypeNumber = symboltypenumber;
                         SymbolDgmColl.Add(SymDgmRel);
                     }
@@ -122,7 +122,7 @@ namespace SARestWebService
                 }
                 conMetadata = null;
             }
-            return OutPut;
+            return sComplexName;
         }
 
 
@@ -172,7 +172,7 @@ namespace SARestWebService
                 sParentTypeName = sTypeName;
                 sTypeName = CleanupName(sTypeName);
                 // The symbol list type is named from the cleaned name before the prefix is added.
-                // A diagram "Flow" gives "Flow_Symbols", and the element at 187 refers to that
+                // A diagram "Flow" gives "Flow_Symbols", and the Symbols element below refers to that
                 // name.
                 sDiagramSymbolName = sTypeName + "_Symbols";//For Diagram also
                 sTypeName = GetPrefixForGivenClassType(nClass) + sTypeName;
@@ -329,7 +329,7 @@ namespace SARestWebService
                         metaPropertiesNodeList1 = xmlDocXML.SelectNodes("/MetaItem/MetaProperties/MetaProperty");
                         // Each MetaProperty becomes one element named "prp_" plus its cleaned
                         // Label. Its type follows EditTypeNum. Every branch except 16 leaves the
-                        // element open, and the close tag at 438 ends it.
+                        // element open, and the close tag after the switch ends it.
                         foreach (XmlNode metaProperty in metaPropertiesNodeList1)
                         {
                             sRetVal = "";

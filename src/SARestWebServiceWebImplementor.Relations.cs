@@ -31,7 +31,7 @@ namespace SARestWebService
             string sHrefBase = sURI + @"/Diagrams";
             XmlDocument xDoc = new XmlDocument();
             string sHrefSearchPath;
-            XmlNodeList node1;
+            XmlNodeList symbolNodes;
             XmlNode anode;
             string sIdentity;
             XmlNode aNodeParentSym;
@@ -44,10 +44,10 @@ namespace SARestWebService
                 xDoc.LoadXml(sRptOut);
 
                 sHrefSearchPath = @"//Diagrams/" + sDiagramMinorType + @"/Symbols/" + sSymbolMinorType;
-                node1 = xDoc.SelectNodes(sHrefSearchPath);
-                if (node1 != null && node1.Count > 0)
+                symbolNodes = xDoc.SelectNodes(sHrefSearchPath);
+                if (symbolNodes != null && symbolNodes.Count > 0)
                 {
-                    anode = node1[0];
+                    anode = symbolNodes[0];
                     if (anode.ParentNode != null && anode.ParentNode.ParentNode != null)
                     {
                         sIdentity = "";
@@ -64,9 +64,9 @@ namespace SARestWebService
                 }
                 // SelectNodes returns an empty list rather than null when nothing matches, so this
                 // loop simply does not run when no symbol of the type exists.
-                for (i = 0; i < node1.Count; i++)
+                for (i = 0; i < symbolNodes.Count; i++)
                 {
-                    aNodeSym = node1[i];
+                    aNodeSym = symbolNodes[i];
                     if (sDefinedBy == @"Definedby" || sFieldsRequested.Contains(contains))
                     {
                         GetDefinitionXMLForGivenSymbolNode(sServerName, sEncyName, sWorkspace,
@@ -119,7 +119,7 @@ namespace SARestWebService
             XmlDocument xDoc = new XmlDocument();
 
             string sHrefSearchPath;
-            XmlNodeList node1;
+            XmlNodeList symbolsNodes;
             int i;
             XmlNode anode;
             string sIdentity;
@@ -133,10 +133,10 @@ namespace SARestWebService
                 xDoc.LoadXml(sRptOut);
                 
                 sHrefSearchPath = @"//Diagrams/" + sDiagramMinorType + @"/Symbols";
-                node1 = xDoc.SelectNodes(sHrefSearchPath);
-                for(i=0;i<node1.Count;i++)
+                symbolsNodes = xDoc.SelectNodes(sHrefSearchPath);
+                for(i=0;i<symbolsNodes.Count;i++)
                 {
-                    anode = node1[i];
+                    anode = symbolsNodes[i];
                     if (anode.ParentNode != null)
                     {
                         sIdentity = "";

@@ -28,7 +28,7 @@ namespace SARestWebService
         {
             int i = 0;
             string sTypeName;
-            string sMinorRptOut;
+            string sOfTypeName;
             string sEx = "";
             System.Collections.ArrayList symboldiagram_relArray = null;
             string sTypePrefix;
@@ -247,26 +247,26 @@ namespace SARestWebService
                                 // most one target.
                                 case 8:
                                     {
-                                        sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
+                                        sOfTypeName = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
                                         // The prefix comes from the referenced major type name. An
                                         // unrecognised major type gives an empty prefix, so the
                                         // type attribute is the bare cleaned name.
-                                        sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
-                                        sMinorRptOut = rNode.Attributes.GetNamedItem("OfMinorTypeName").Value;
+                                        sTypePrefix = GetPrefixForGivenClassName(sOfTypeName);
+                                        sOfTypeName = rNode.Attributes.GetNamedItem("OfMinorTypeName").Value;
                                         sRptOut = sRptOut + "<xs:element minOccurs=\"1\" maxOccurs=\"1\" name=\"" + sTypeName + "\">\n";
                                         sRptOut = AddAnnotation(sRptOut, sType);
                                         sRptOut = sRptOut + "<xs:complexType>\n";
                                         sRptOut = sRptOut + "<xs:sequence>\n";
 
-                                        sType = sMinorRptOut;
-                                        sMinorRptOut = CleanupName(sMinorRptOut);
+                                        sType = sOfTypeName;
+                                        sOfTypeName = CleanupName(sOfTypeName);
                                         sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\""
-                                                                + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                                + sTypePrefix + sOfTypeName + "\" name=\"" + sOfTypeName
                                                                 + "\" >\n";
                                         sRptOut = AddAnnotation(sRptOut, sType);
                                         // An empty minor type name skips the definition lookup,
                                         // and the element keeps only its annotation.
-                                        if (sMinorRptOut.Length > 0)
+                                        if (sOfTypeName.Length > 0)
                                         {
                                             string sSqlForGetDefinition;
                                             string sDefinition, sRelationPropDef;
@@ -290,21 +290,21 @@ namespace SARestWebService
                                     }
                                     break;
                                 case 10: //Object Reference
-                                    sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
-                                    sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
-                                    sMinorRptOut = rNode.Attributes.GetNamedItem("OfMinorTypeName").Value;
+                                    sOfTypeName = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
+                                    sTypePrefix = GetPrefixForGivenClassName(sOfTypeName);
+                                    sOfTypeName = rNode.Attributes.GetNamedItem("OfMinorTypeName").Value;
                                     sRptOut = sRptOut + "<xs:element minOccurs=\"1\" maxOccurs=\"1\" name=\"" + sTypeName + "\">\n";
                                     sRptOut = AddAnnotation(sRptOut, sType);
                                     sRptOut = sRptOut + "<xs:complexType>\n";
                                     sRptOut = sRptOut + "<xs:sequence>\n";
 
-                                    sType = sMinorRptOut;
-                                    sMinorRptOut = CleanupName(sMinorRptOut);
+                                    sType = sOfTypeName;
+                                    sOfTypeName = CleanupName(sOfTypeName);
                                     sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"1\" type=\""
-                                                            + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                            + sTypePrefix + sOfTypeName + "\" name=\"" + sOfTypeName
                                                             + "\" >\n";
                                     sRptOut = AddAnnotation(sRptOut, sType);
-                                    if (sMinorRptOut.Length > 0)
+                                    if (sOfTypeName.Length > 0)
                                     {
                                         string sSqlForGetDefinition;
                                         string sDefinition, sRelationPropDef;
@@ -329,8 +329,8 @@ namespace SARestWebService
                                 case 14:
                                     {
                                         XmlNodeList GroupChildNodeList = null;
-                                        sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
-                                        sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
+                                        sOfTypeName = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
+                                        sTypePrefix = GetPrefixForGivenClassName(sOfTypeName);
                                         // Each RefTypes child is one allowed target type. Case 14
                                         // allows many of each target, and case 15 allows one of
                                         // each. No RefTypes children gives an empty sequence.
@@ -342,14 +342,14 @@ namespace SARestWebService
        
                                         foreach (XmlNode GrpChildNode in GroupChildNodeList)
                                         {
-                                            sMinorRptOut = GrpChildNode.Attributes.GetNamedItem("TypeName").Value;
-                                            sType = sMinorRptOut;
-                                            sMinorRptOut = CleanupName(sMinorRptOut);
+                                            sOfTypeName = GrpChildNode.Attributes.GetNamedItem("TypeName").Value;
+                                            sType = sOfTypeName;
+                                            sOfTypeName = CleanupName(sOfTypeName);
                                             sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"unbounded\" type=\""
-                                                                    + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                                    + sTypePrefix + sOfTypeName + "\" name=\"" + sOfTypeName
                                                                     + "\">\n";
                                             sRptOut = AddAnnotation(sRptOut, sType);
-                                            if (sMinorRptOut.Length > 0)
+                                            if (sOfTypeName.Length > 0)
                                             {
                                                 string sSqlForGetDefinition;
                                                 string sDefinition, sRelationPropDef;
@@ -374,8 +374,8 @@ namespace SARestWebService
                                 case 15: //Inverse reference
                                     {
                                         XmlNodeList GroupChildNodeList = null;
-                                        sMinorRptOut = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
-                                        sTypePrefix = GetPrefixForGivenClassName(sMinorRptOut);
+                                        sOfTypeName = rNode.Attributes.GetNamedItem("OfMajorTypeName").Value;
+                                        sTypePrefix = GetPrefixForGivenClassName(sOfTypeName);
                                         GroupChildNodeList = rNode.SelectNodes("RefTypes");
                                         sRptOut = sRptOut + "<xs:element minOccurs=\"1\" maxOccurs=\"1\" name=\"" + sTypeName + "\">\n";
                                         sRptOut = AddAnnotation(sRptOut, sType);
@@ -384,14 +384,14 @@ namespace SARestWebService
                                         
                                         foreach (XmlNode GrpChildNode in GroupChildNodeList)
                                         {
-                                            sMinorRptOut = GrpChildNode.Attributes.GetNamedItem("TypeName").Value;
-                                            sType = sMinorRptOut;
-                                            sMinorRptOut = CleanupName(sMinorRptOut);
+                                            sOfTypeName = GrpChildNode.Attributes.GetNamedItem("TypeName").Value;
+                                            sType = sOfTypeName;
+                                            sOfTypeName = CleanupName(sOfTypeName);
                                             sRptOut = sRptOut + "<xs:element minOccurs=\"0\" maxOccurs=\"1\" type=\""
-                                                                    + sTypePrefix + sMinorRptOut + "\" name=\"" + sMinorRptOut
+                                                                    + sTypePrefix + sOfTypeName + "\" name=\"" + sOfTypeName
                                                                     + "\" >\n";
                                             sRptOut = AddAnnotation(sRptOut, sType);
-                                            if (sMinorRptOut.Length > 0)
+                                            if (sOfTypeName.Length > 0)
                                             {
                                                 string sSqlForGetDefinition;
                                                 string sDefinition, sRelationPropDef;
